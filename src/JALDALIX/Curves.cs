@@ -380,7 +380,7 @@ namespace JALDALIX
             return pts;
         }
 
-        public static object FirstIntersects(this DBObject db1, DBObject db2, Intersect itype = Intersect.OnBothOperands)
+        public static Point3d? FirstIntersects(this DBObject db1, DBObject db2, Intersect itype = Intersect.OnBothOperands)
         {
             Point3dCollection pts = new Point3dCollection();
             pts = db1.IntersectWith(db2, itype);

@@ -62,7 +62,7 @@ namespace JALDALIX
                 // The marker sits at the nearest point on the bound. Its radius, 2% of VIEWSIZE,
                 // is re-read every frame, so it follows zoom.
                 cc.Center = BoundEnt.GetClosestPointTo(dragPoint, false);
-                cc.Radius = AutoCad.Sysvar.Double("VIEWSIZE") * 0.02;
+                cc.Radius = lorlaVik.AutoCad.Sysvar.Double("VIEWSIZE") * 0.02;
                 cc.ColorIndex = rand.Next(1, 11);
                 geo.Draw(cc);
             }

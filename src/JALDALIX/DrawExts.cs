@@ -59,7 +59,7 @@ namespace JALDALIX
             if (cvmid != null && cvmid.Length() > 1 && f1cv != null && f1cv.Length() > 1)
             {
                 double value = 0;
-                string station = cvmid.MidPoint().GetStation(out value);
+                string station = cvmid.MidPoint().GetStation(ref value);
                 List<Entity> todbs = new List<Entity>() { cv1, cv2, f1cv };
                 // p_extend1 is the f1cv end closer to cv1 taken as extended; p_extend2 is its
                 // other end, expected at cv2.
@@ -75,8 +75,8 @@ namespace JALDALIX
                 Curve ncv2 = p2t.Near(curves0[ix - 1], curves0[ix + 1]);
 
                 DBObject trim1A = null, trim1B = null, trim2A = null, trim2B = null;
-                Arc ncv1fillet = Curves.Fillet(p1t, ncv1, cv1, R1, out trim1A, out trim1B, true);
-                Arc ncv2fillet = Curves.Fillet(p2t, ncv2, cv2, R2, out trim2A, out trim2B, true);
+                Arc ncv1fillet = Curves.Fillet(p1t, ncv1, cv1, R1, ref trim1A, ref trim1B, true);
+                Arc ncv2fillet = Curves.Fillet(p2t, ncv2, cv2, R2, ref trim2A, ref trim2B, true);
                 // Without both arcs no closed boundary can be formed, so whatever exists is drawn
                 // loose and false is returned.
                 if (ncv1fillet == null || ncv2fillet == null)
@@ -610,6 +610,41 @@ namespace JALDALIX
                 tr2.Commit();
             }
             return id;
+        }
+
+            /// <summary>
+        /// Nối các Line/Arc đầu-cuối (sai số tol) thành polyline; chuỗi khép kín được đóng.
+        /// </summary>
+        public static DBObjectCollection TryCombine(this DBObjectCollection curves, bool keepOpen, double tol)
+        {
+            var res = new DBObjectCollection();
+            var left = curves.OfType<Curve>().Where(c => c is Line || c is Arc).ToList();
+            while (left.Count > 0)
+            {
+                var pl = new Polyline();
+                Curve c = left[0]; left.RemoveAt(0);
+                Point3d end = c.EndPoint;
+                pl.AddVertexAt(0, new Point2d(c.StartPoint.X, c.StartPoint.Y), Bulge(c, false), 0, 0);
+                while (true)
+                {
+                    var nx = left.FirstOrDefault(x => x.StartPoint.Dist2d(end) <= tol || x.EndPoint.Dist2d(end) <= tol);
+                    if (nx == null) break;
+                    left.Remove(nx);
+                    bool rev = nx.StartPoint.Dist2d(end) > tol;
+                    pl.AddVertexAt(pl.NumberOfVertices, new Point2d(end.X, end.Y), Bulge(nx, rev), 0, 0);
+                    end = rev ? nx.StartPoint : nx.EndPoint;
+                }
+                if (end.Dist2d(pl.GetPoint3dAt(0)) <= tol) pl.Closed = true;
+                else pl.AddVertexAt(pl.NumberOfVertices, new Point2d(end.X, end.Y), 0, 0, 0);
+                if (pl.Closed || keepOpen) res.Add(pl);
+            }
+            return res;
+        }
+        static double Bulge(Curve c, bool rev)
+        {
+            if (!(c is Arc a)) return 0;
+            double b = Math.Tan(((a.EndAngle - a.StartAngle + 2 * Math.PI) % (2 * Math.PI)) / 4) * Math.Sign(a.Normal.Z);
+            return rev ? -b : b;
         }
 
     }

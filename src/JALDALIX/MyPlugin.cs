@@ -17,11 +17,11 @@ namespace JALDALIX
         void IExtensionApplication.Initialize()
         {
             // TEAM.DEPS: nạp nhanh các file phụ thuộc cùng plugin trước khi dùng
-            try { CadHost.EnsureDependencies(typeof(MyPlugin).Assembly); } catch (Exception) { }
-            try { AddRibbon(); } catch (Exception) { }
+            try { CadHost.EnsureDependencies(typeof(MyPlugin).Assembly); } catch (System.Exception) { }
+            try { AddRibbon(); } catch (System.Exception) { }
             try { MiveliaUpdater.Start("JALDALIX", null, typeof(MyPlugin).Assembly); } catch { }
             // TEAM.LICENSE.HOOK: nạp module license sau khi host đã sẵn sàng
-            try { MIVELIA.License.Client.ManagedWrapper.MiveliaLicenseProxy.Initialize("JALDALIX", null); } catch (Exception) { }
+            try { MIVELIA.License.Client.ManagedWrapper.MiveliaLicenseProxy.Initialize("JALDALIX", null); } catch (System.Exception) { }
         }
         private static void AddRibbon()
         {

@@ -187,7 +187,7 @@ namespace JALDALIX
             // Scales the art so its larger extent equals S. An extent of 2 × 1.5 with S 3 gives
             // 1.5.
             double artScale = S / System.Math.Max(ext.X, ext.Y);
-            var right = -nM, fwdv = fwd;                                    // +x mẫu = −pháp tuyến hướng đi; +y = hướng đi
+            var right = -nM; var fwdv = fwd;                                    // +x mẫu = −pháp tuyến hướng đi; +y = hướng đi
             foreach (var p in Core.Qc41.Qc41Typical.Panel(look, S * artScale, new V2(0, 0), null, "panel"))
                 Qc41TypicalCad.Emit(p, v => C + right * v.X + fwdv * v.Y, 1.0,
                     System.Math.Atan2(right.Y, right.X), e => add(e, false), LayerSign);

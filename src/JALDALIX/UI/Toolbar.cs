@@ -11,7 +11,6 @@ using MIVELIA.CadHost;
 using MIVELIA.PaletteKit;
 using MIVELIA.Road;
 using JALDALIX.Core;
-using Lics = MIVELIA.Updater.Lics;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Windows;
 

@@ -394,7 +394,7 @@ namespace lorlaVik.AutoCad
         }
 
         //Returns the mid point of a extension
-        public static ACGEO.Point3d MidPoint(ACDB.Extents3d ext)
+        public static ACGEO.Point3d MidPoint(this ACDB.Extents3d ext)
         {
             return new ACGEO.Point3d(((ext.MaxPoint.X + ext.MinPoint.X) * 0.5), ((ext.MaxPoint.Y + ext.MinPoint.Y) * 0.5), 0);
         }

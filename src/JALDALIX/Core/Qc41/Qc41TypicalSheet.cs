@@ -6,7 +6,7 @@ using MIVELIA.Road;
 
 namespace JALDALIX.Core.Qc41
 {
-    public enum TpKind { Poly, Path, Circle, Text }
+    public enum TpKind { Poly, Path, Circle, Text, Fill, Dim }
 
     /// <summary>
     /// Một nét/hình của hình chiếu bảng.

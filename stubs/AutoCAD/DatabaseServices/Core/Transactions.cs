@@ -137,8 +137,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Transaction Top => stack.Count == 0 ? null : stack[stack.Count - 1];
 
-        internal int Depth => stack.Count;
-
         internal void Pop(Transaction t)
         {
             if (Top != t) throw new Runtime.Exception(ErrorStatus.InvalidInput, "An inner transaction is still active");

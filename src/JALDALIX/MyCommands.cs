@@ -143,7 +143,9 @@ namespace JALDALIX
         static int DrawAuto(Database db, Alignment al, JaldalixOptions o, out int erased)
         {
             var rows = StakeTable.Build(al, StationLayout.Generate(al, StakeTable.LayoutOptions(o)), o);
-            erased = StakeCad.Erase(db, StakeCad.Collect(db).Where(s => s.Source == StakeCad.Auto).Select(s => s.Id));
+            var old = StakeCad.Collect(db).Where(s => s.Source == StakeCad.Auto).ToList();
+            StakeCad.Erase(db, old.Select(s => s.Id));
+            erased = old.Count(s => s.IsText);   // cọc, không phải số đối tượng (vạch + chữ)
             return StakeCad.Draw(db, al, rows, o, StakeCad.Auto);
         }
 
@@ -234,7 +236,9 @@ namespace JALDALIX
                 : File.ReadAllLines(r.StringResult);
             var marks = StakeTable.Parse(lines);
             int all = marks.Count;
-            marks = marks.Where(m => m.Station >= al.StartStation - 1e-6 && m.Station <= al.EndStation + 1e-6).ToList();
+            // Nửa đơn vị số lẻ của nhãn: cọc cuối xuất ra "Km1+235.62" vẫn nằm trong tim 1235.6194.
+            double tol = 0.5 * Math.Pow(10, -o.ProperDecimals);
+            marks = marks.Where(m => m.Station >= al.StartStation - tol && m.Station <= al.EndStation + tol).ToList();
             if (marks.Count < all) Ed.WriteMessage($"\nBỏ {all - marks.Count} cọc ngoài phạm vi tim.");
             StakeCad.Erase(db, StakeCad.Collect(db).Where(s => s.Source == StakeCad.File).Select(s => s.Id));
             Ed.WriteMessage($"\nĐã nhập {StakeCad.Draw(db, al, StakeTable.Build(al, marks, o), o, StakeCad.File)} cọc.");

@@ -292,28 +292,47 @@ namespace JALDALIX
         {
             var al = Align(); if (al == null) return;
             var ed = Ed; var db = Db; var cat = Catalog(); var o = Qc41Settings.Load();
-            if (Exts.Kword(Defs.kpath, "Qc41Range", "ToanTuyen Doan", "ToanTuyen", "\nPhạm vi [ToanTuyen/Doan]") != PromptStatus.OK) return;
+            if (Exts.Kword(Defs.kpath, "Qc41Range", "ToanTuyen Doan", "ToanTuyen", "\nPhạm vi") != PromptStatus.OK) return;
             if (Regs.Get<string>(Defs.kpath, "Qc41Range", "ToanTuyen") == "Doan")
             {
                 var ln = ed.GetLine(); if (ln == null) return;
                 double a = StationExts.Hit(ln.StartPoint).S + al.StartStation, b = StationExts.Hit(ln.EndPoint).S + al.StartStation;
                 o.From = Math.Min(a, b); o.To = Math.Max(a, b);
             }
-            if (Exts.Kword(Defs.kpath, "Qc41Groups", "TatCa Bien Vach CocTieu", "TatCa", "\nNhóm [TatCa/Bien/Vach/CocTieu]") != PromptStatus.OK) return;
+            if (Exts.Kword(Defs.kpath, "Qc41Groups", "TatCa Bien Vach CocTieu", "TatCa", "\nNhóm đối tượng") != PromptStatus.OK) return;
             var g = Regs.Get<string>(Defs.kpath, "Qc41Groups", "TatCa");
             var groups = new List<Tuple<string, Func<List<Qc41Object>>>>();
             if (g == "TatCa" || g == "Bien") groups.Add(Tuple.Create("ATGT.BIEN", (Func<List<Qc41Object>>)(() => Qc41Plan.CurveSigns(al, cat, o))));
             if (g == "TatCa" || g == "Vach") groups.Add(Tuple.Create("ATGT.VACH", (Func<List<Qc41Object>>)(() => Qc41Plan.Markings(al, cat, o))));
             if (g == "TatCa" || g == "CocTieu") groups.Add(Tuple.Create("ATGT.COCTIEU", (Func<List<Qc41Object>>)(() => Qc41Plan.Delineators(al, cat, o))));
             foreach (var x in groups)
-            {
-                var objs = x.Item2();
-                Qc41Cad.EraseGroups(db, n => n == x.Item1, o.From, o.To);
-                ed.WriteMessage($"\n{x.Item1}: {DrawQc41(db, al, objs, x.Item1, cat)} đối tượng.");
-            }
+                ed.WriteMessage($"\n{x.Item1}: {Replace(db, al, x.Item1, x.Item2(), cat, o.From, o.To)} đối tượng.");
             var issues = Qc41Check.Run(Qc41Cad.Objects(db), cat, al.StartStation, al.EndStation);
             ed.WriteMessage($"\nKiểm tra: {issues.Count} ghi chú" + (issues.Count > 0 ? " (xem LTTKTATGT)." : "."));
         }
+
+        /// <summary>Thay nhóm `name` trong đoạn from..to bằng `objs`. Vạch dài hơn đoạn giữ lại phần ngoài đoạn;
+        /// đối tượng cũ trùng chỗ đối tượng mới (biển trước đường cong nằm ngoài đoạn) cũng được thay.</summary>
+        static int Replace(Database db, Alignment al, string name, List<Qc41Object> objs, Qc41Catalog cat, double from, double to)
+        {
+            var old = Qc41Cad.Collect(db).Where(i => i.Group == name).ToList();
+            var keep = new List<Qc41Object>();
+            foreach (var x in old.Where(i => i.Primary && i.Obj.Kind == Qc41Kind.Marking).Select(i => i.Obj))
+            {
+                double a = Math.Min(x.Station, x.Station2), b = Math.Max(x.Station, x.Station2);
+                if (b < from - 1e-6 || a > to + 1e-6) continue;
+                if (a < from - 1e-6) keep.Add(Piece(x, a, from));
+                if (b > to + 1e-6) keep.Add(Piece(x, to, b));
+            }
+            Qc41Cad.EraseGroups(db, g => g == name, from, to);
+            Qc41Cad.Erase(db, old.Where(i => objs.Any(n => n.Kind == i.Obj.Kind && n.Code == i.Obj.Code && n.Dir == i.Obj.Dir
+                && Math.Abs(n.Station - i.Obj.Station) < 1e-6 && Math.Abs(n.Offset - i.Obj.Offset) < 1e-6)).Select(i => i.Id));
+            DrawQc41(db, al, keep, name, cat);
+            return DrawQc41(db, al, objs, name, cat);
+        }
+
+        static Qc41Object Piece(Qc41Object x, double s0, double s1) => new Qc41Object { Kind = x.Kind, Code = x.Code, Station = s0, Station2 = s1,
+            Offset = x.Offset, Dir = x.Dir, Size = x.Size, Height = x.Height, Note = x.Note };
 
         [CommandMethod("LTTBIEN")]
         public void cmd_LTTBIEN()
@@ -341,7 +360,7 @@ namespace JALDALIX
             int n = 0;
             while (true)
             {
-                var r = Ed.GetPoint($"\nChọn điểm đặt biển {code}: ");
+                var r = Ed.GetPoint(new PromptPointOptions($"\nChọn điểm đặt biển {code}: ") { AllowNone = true });
                 if (r.Status != PromptStatus.OK) break;
                 var h = StationExts.Hit(r.Value.ToWCS());
                 var row = new SignRow { Station = h.S + al.StartStation, Side = h.Offset >= 0 ? 1 : -1, Code = code };
@@ -390,7 +409,6 @@ namespace JALDALIX
             var z = new WorkZoneInput { S0 = h1.S + al.StartStation, S1 = h2.S + al.StartStation, Side = h1.Offset + h2.Offset >= 0 ? 1 : -1,
                                         Width = Qc41Settings.WorkWidth, Opposing = true };
             var res = Qc41WorkZone.Plan(al, cat, o, z);
-            Qc41Cad.EraseGroups(db, g => g == "DBGT", Math.Min(res.TaperStart, res.EndTaper), Math.Max(res.TaperStart, res.EndTaper));
             int n = DrawQc41(db, al, res.Objects, "DBGT", cat);
             var jo = JaldalixSettings.Current;
             ed.WriteMessage($"\nĐBGT: {n} đối tượng, côn {res.Taper:0.#} m, đệm {res.Buffer:0.#} m, {jo.Label(res.TaperStart)} → {jo.Label(res.EndTaper)}.");

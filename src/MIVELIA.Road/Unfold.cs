@@ -75,7 +75,7 @@ namespace MIVELIA.Road
                 SO a = chain[i - 1], b = chain[i];
                 double t0 = 0, t1 = 1, ds = b.S - a.S, dO = b.O - a.O;
                 if (!Clip(-ds, a.S - sMin, ref t0, ref t1) || !Clip(ds, sMax - a.S, ref t0, ref t1)
-                    || !Clip(-dO, a.O - oMin, ref t0, ref t1) || !Clip(dO, oMax - a.O, ref t0, ref t1)) { cur = null; continue; }
+                    || !Clip(-dO, a.O - oMin, ref t0, ref t1) || !Clip(dO, oMax - a.O, ref t0, ref t1) || t1 - t0 < 1e-12) { cur = null; continue; }
                 if (cur == null || t0 > 0) { cur = new List<SO> { Lerp(a, b, t0) }; res.Add(cur); }
                 cur.Add(Lerp(a, b, t1));
                 if (t1 < 1) cur = null;

@@ -25,6 +25,7 @@ namespace JALDALIX
             // default style.
             var txtstyle = AddTextStyle("MIVELIA.VDN.ST", "calibri.ttf");
             DBText txt = new DBText();
+            txt.SetDatabaseDefaults();
             txt.Height = height;
             txt.TextString = string.IsNullOrEmpty(str) ? Defs.defstr : str;
             if (txtstyle != ObjectId.Null)
@@ -36,7 +37,6 @@ namespace JALDALIX
             // The top-left alignment point sits 1.5 times the height below pt. With height 2, it
             // is 3 units lower.
             txt.AlignmentPoint = new Point3d(pt.X, pt.Y - 1.5 * height, 0);
-            txt.SetDatabaseDefaults();
             // With non-default justification, Position is derived from AlignmentPoint only by this
             // call. Without it, the text can land at the wrong place.
             txt.AdjustAlignment(HostApplicationServices.WorkingDatabase);

@@ -375,7 +375,7 @@ namespace JALDALIX
             if (pr.Status != PromptStatus.OK) return;
             int n = Qc41TypicalCad.DrawSheet(Db, sheet, pr.Value.ToWCS(), 1000);
             foreach (var s in sheet.Notes) Ed.WriteMessage("\n" + s);
-            Ed.WriteMessage($"\nĐã vẽ {n} đối tượng; thép {sheet.Rows.Sum(r => r.SteelKg):0.##} kg, bê tông móng {sheet.Rows.Sum(r => r.Concrete):0.###} m³.");
+            Ed.WriteMessage($"\nĐã vẽ {n} đối tượng; thép {sheet.Rows.Sum(r => r.SteelKg * r.Count):0.##} kg, bê tông móng {sheet.Rows.Sum(r => r.Concrete * r.Count):0.###} m³.");
         }
 
         [CommandMethod("LTTDBGT")]

@@ -26,12 +26,17 @@ namespace JALDALIX.UI
             SignRowVm.S0 = al.StartStation; SignRowVm.S1 = al.EndStation; SignRowVm.Label = jo.Label;
             var ed = Acap.DocumentManager.MdiActiveDocument.Editor;
             var win = new SignListWindow(cat, o.Road, initial, "Tim: " + jo.Label(al.StartStation) + " → " + jo.Label(al.EndStation));
+            // The modal window is hidden while a point is picked in the drawing.
+            var hwnd = new System.Windows.Interop.WindowInteropHelper(win).EnsureHandle();
             win.PickPoint = () =>
             {
-                var r = ed.GetPoint("\nChọn điểm: ");
-                if (r.Status != PromptStatus.OK) return null;
-                var h = StationExts.Hit(r.Value.ToWCS());
-                return Tuple.Create(h.S + al.StartStation, h.Offset > 0 ? 1 : -1);
+                using (ed.StartUserInteraction(hwnd))
+                {
+                    var r = ed.GetPoint("\nChọn điểm: ");
+                    if (r.Status != PromptStatus.OK) return null;
+                    var h = StationExts.Hit(r.Value.ToWCS());
+                    return Tuple.Create(h.S + al.StartStation, h.Offset > 0 ? 1 : -1);
+                }
             };
             win.ImportExcel = () =>
             {

@@ -48,6 +48,10 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>Nothing is displayed, so there is nothing to regenerate.</summary>
         public void Regen() { }
 
+        /// <summary>Lets the user pick in the drawing while the modal window hwnd is open (AutoCAD hides
+        /// it until the result is disposed). The host shows no windows, so there is nothing to hide.</summary>
+        public EditorUserInteraction StartUserInteraction(IntPtr hwnd) => new EditorUserInteraction();
+
         // ---- prompts ----
 
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
@@ -326,5 +330,12 @@ namespace Autodesk.AutoCAD.EditorInput
             point = new Point3d(v[0], v[1], v[2]);
             return true;
         }
+    }
+
+    /// <summary>An interaction begun by Editor.StartUserInteraction; disposing it ends it.</summary>
+    public sealed class EditorUserInteraction : IDisposable
+    {
+        internal EditorUserInteraction() { }
+        public void Dispose() { }
     }
 }

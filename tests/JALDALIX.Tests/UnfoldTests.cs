@@ -166,12 +166,12 @@ namespace JALDALIX.Tests
                 Assert.Equal(30, na.Rotation * 180 / Math.PI, 3);
             }
             var m = Assert.Single(New<MText>(h, before));
-            Assert.Equal(new Point3d(End - 350, -205, 0).DistanceTo(m.Location), 0, 3);
+            Assert.Equal(0, new Point3d(End - 350, -205, 0).DistanceTo(m.Location), 3);
             Assert.Equal(0, m.Rotation, 6);
             var pt = Assert.Single(New<DBPoint>(h, before));
-            Assert.Equal(new Point3d(End - 250, -195, 0).DistanceTo(pt.Position), 0, 3);
+            Assert.Equal(0, new Point3d(End - 250, -195, 0).DistanceTo(pt.Position), 3);
             var c = Assert.Single(New<DBText>(h, before), x => x.TextString == "C");
-            Assert.Equal(new Point3d(300, -190, 0).DistanceTo(c.AlignmentPoint), 0, 6);   // a centred text keeps its alignment point as anchor
+            Assert.Equal(0, new Point3d(300, -190, 0).DistanceTo(c.AlignmentPoint), 6);   // a centred text keeps its alignment point as anchor
             Assert.Equal(0.1, c.Rotation, 6);
             var pl = Assert.Single(New<Polyline>(h, before));
             Assert.Equal("L1", pl.Layer);

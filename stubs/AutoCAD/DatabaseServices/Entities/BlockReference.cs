@@ -38,7 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Position => position;
         public ObjectId BlockTableRecord => blockTableRecord;
-        public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
+        public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = EntityMath.Norm(value); } }
         public Scale3d ScaleFactors { get => scale; set { AssertWriteEnabled(); scale = value; } }
         public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value.GetNormal(); } }
         public AttributeCollection AttributeCollection => new AttributeCollection(this);

@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Position { get => position; set { AssertWriteEnabled(); position = value; } }
         public Point3d AlignmentPoint { get => alignmentPoint; set { AssertWriteEnabled(); alignmentPoint = value; } }
-        public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
+        public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = EntityMath.Norm(value); } }
         public string TextString { get => textString; set { AssertWriteEnabled(); textString = value ?? ""; } }
         public TextHorizontalMode HorizontalMode { get => horizontalMode; set { AssertWriteEnabled(); horizontalMode = value; } }
         public TextVerticalMode VerticalMode { get => verticalMode; set { AssertWriteEnabled(); verticalMode = value; } }

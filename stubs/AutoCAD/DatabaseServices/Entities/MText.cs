@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public MText() { }
 
         public Point3d Location { get => location; set { AssertWriteEnabled(); location = value; } }
-        public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
+        public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = EntityMath.Norm(value); } }
         public string Contents { get => contents; set { AssertWriteEnabled(); contents = value ?? ""; } }
         public string Text => Plain(contents);
 

@@ -4,7 +4,7 @@ using System;
 
 namespace Autodesk.AutoCAD.Runtime
 {
-    public enum ErrorStatus { OK = 0, InvalidInput, NullObjectId, WasErased, KeyNotFound, DuplicateKey, NotOpenForWrite, InvalidIndex, NotApplicable, DegenerateGeometry, FileNotFound, BadDwgFile, WrongObjectType, RegappIdNotFound, InvalidExtents, InvalidSymbolTableName, AlreadyInDb }
+    public enum ErrorStatus { InvalidInput, NullObjectId, WasErased, KeyNotFound, DuplicateKey, NotOpenForWrite, InvalidIndex, NotApplicable, DegenerateGeometry, FileNotFound, BadDwgFile, WrongObjectType, RegappIdNotFound, InvalidExtents, InvalidSymbolTableName, AlreadyInDb }
 
     public class Exception : System.Exception
     {

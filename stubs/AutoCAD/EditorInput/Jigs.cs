@@ -9,14 +9,13 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum SamplerStatus { OK = 0, Cancel = 2 }
 
-    public enum CursorType { Crosshair = 0, RubberBand = 2 }
+    public enum CursorType { RubberBand = 2 }
 
     [Flags]
     public enum UserInputControls { NullResponseAccepted = 2, Accept3dCoordinates = 128 }
 
     public abstract class Jig
     {
-        protected Jig() { }
         protected abstract SamplerStatus Sampler(JigPrompts prompts);
         internal SamplerStatus Sample(JigPrompts prompts) => Sampler(prompts);
     }

@@ -33,7 +33,6 @@ namespace Autodesk.AutoCAD.Geometry
     {
         readonly Point2d start, end;
         public LineSegment2d(Point2d startPoint, Point2d endPoint) { start = startPoint; end = endPoint; }
-        public double Length => start.GetDistanceTo(end);
         public override Interval GetInterval() => new Interval(0, 1, 1e-10);
         public override Point2d EvaluatePoint(double param) => start + (end - start) * param;
     }
@@ -42,8 +41,6 @@ namespace Autodesk.AutoCAD.Geometry
     public class Curve2dCollection : IEnumerable
     {
         readonly List<Curve2d> items = new List<Curve2d>();
-        public int Count => items.Count;
-        public Curve2d this[int index] => items[index];
         public int Add(Curve2d value) { items.Add(value); return items.Count - 1; }
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }

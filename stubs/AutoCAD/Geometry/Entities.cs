@@ -10,8 +10,6 @@ namespace Autodesk.AutoCAD.Geometry
     [Serializable]
     public abstract class PlanarEntity
     {
-        public abstract Point3d PointOnPlane { get; }
-        public abstract Vector3d Normal { get; }
         // Origin and unit X, Y axes of the plane.
         public abstract CoordinateSystem3d GetCoordinateSystem();
     }
@@ -36,8 +34,8 @@ namespace Autodesk.AutoCAD.Geometry
             yAxis = n.CrossProduct(xAxis).GetNormal();
         }
 
-        public override Point3d PointOnPlane => origin;
-        public override Vector3d Normal => normal;
+        public Point3d PointOnPlane => origin;
+        public Vector3d Normal => normal;
         public override CoordinateSystem3d GetCoordinateSystem() => new CoordinateSystem3d(origin, xAxis, yAxis, normal);
     }
 

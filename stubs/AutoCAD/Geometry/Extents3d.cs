@@ -40,7 +40,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 0; i < 8; i++)
                 AddPoint(new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z).TransformBy(m));
         }
-
-        public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
     }
 }

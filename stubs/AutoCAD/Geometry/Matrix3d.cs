@@ -35,13 +35,6 @@ namespace Autodesk.AutoCAD.Geometry
             new Vector3d(this[0, 1], this[1, 1], this[2, 1]),
             new Vector3d(this[0, 2], this[1, 2], this[2, 2]));
 
-        // Largest scale factor along the matrix's axes.
-        public double GetScale()
-        {
-            var cs = CoordinateSystem3d;
-            return Math.Max(Math.Max(cs.Xaxis.Length, cs.Yaxis.Length), cs.Zaxis.Length);
-        }
-
         internal Point3d Apply(Point3d p) => new Point3d(
             this[0, 0] * p.X + this[0, 1] * p.Y + this[0, 2] * p.Z + this[0, 3],
             this[1, 0] * p.X + this[1, 1] * p.Y + this[1, 2] * p.Z + this[1, 3],
@@ -97,13 +90,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
 
-        public static Matrix3d Scaling(double scale, Point3d center) =>
-            new Matrix3d(new double[] {
-                scale, 0, 0, center.X * (1 - scale),
-                0, scale, 0, center.Y * (1 - scale),
-                0, 0, scale, center.Z * (1 - scale),
-                0, 0, 0, 1 });
-
         // Right-handed rotation by angle (radians) about the axis through center (Rodrigues).
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
         {
@@ -151,7 +137,6 @@ namespace Autodesk.AutoCAD.Geometry
     [Serializable]
     public struct CoordinateSystem3d
     {
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) : this(origin, xAxis, yAxis, xAxis.CrossProduct(yAxis)) { }
         internal CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis, Vector3d zAxis)
         {
             Origin = origin; Xaxis = xAxis; Yaxis = yAxis; Zaxis = zAxis;

@@ -11,19 +11,11 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
 
         public double GetDistanceTo(Point2d point) => (point - this).Length;
-        public Vector2d GetVectorTo(Point2d point) => point - this;
 
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
-        public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
-        public static bool operator !=(Point2d a, Point2d b) => !(a == b);
-
-        public override bool Equals(object obj) => obj is Point2d p && p == this;
-        public override int GetHashCode() => X.GetHashCode() * 397 ^ Y.GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
     }
 
@@ -39,17 +31,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double DistanceTo(Point3d point) => (point - this).Length;
         public Vector3d GetVectorTo(Point3d point) => point - this;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-        public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-
-        // Coordinates in the plane's own system (its origin and axes).
-        public Point2d Convert2d(PlanarEntity plane)
-        {
-            var cs = plane.GetCoordinateSystem();
-            var d = this - cs.Origin;
-            return new Point2d(d.DotProduct(cs.Xaxis), d.DotProduct(cs.Yaxis));
-        }
 
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);

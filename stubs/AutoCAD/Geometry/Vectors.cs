@@ -1,7 +1,6 @@
 // Stand-in for Autodesk.AutoCAD.Geometry.Vector2d / Vector3d (AutoCAD .NET API): immutable
 // vectors with lengths, angles, products, rotation and plane projection. Not Autodesk's code.
 using System;
-using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
 {
@@ -23,16 +22,7 @@ namespace Autodesk.AutoCAD.Geometry
             }
         }
 
-        public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(X / l, Y / l); }
-
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
         public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
-        public static Vector2d operator *(double s, Vector2d a) => a * s;
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
     }
 
     [Serializable]
@@ -50,16 +40,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : this / l; }
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-
-        // Unsigned angle between the two vectors, in [0, π].
-        public double GetAngleTo(Vector3d v) => Math.Atan2(CrossProduct(v).Length, DotProduct(v));
-
-        // Angle from this vector to v, counter-clockwise seen from the tip of reference, in [0, 2π).
-        public double GetAngleTo(Vector3d v, Vector3d reference)
-        {
-            double a = GetAngleTo(v);
-            return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - a : a;
-        }
 
         public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
@@ -80,7 +60,5 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
         public static Vector3d operator *(double s, Vector3d a) => a * s;
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 }

@@ -189,12 +189,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Segments[i].At(f);
         }
 
-        public double GetDistAtPoint(Point3d point)
-        {
-            OnCurve(point, out int i, out double f);
-            return cum[i] + f * Segments[i].Length;
-        }
-
         // d(point)/d(parameter) at the point on the curve.
         public Vector3d GetFirstDerivative(Point3d point)
         {

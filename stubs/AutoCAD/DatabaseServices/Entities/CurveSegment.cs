@@ -122,8 +122,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CurveSegment Part(double f0, double f1) =>
             IsArc ? new CurveSegment(At(f0), At(f1), C, N, Sw * (f1 - f0)) : Line(At(f0), At(f1));
 
-        public CurveSegment Reversed() => new CurveSegment(B, A, C, N, -Sw);
-
         // The piece moved by m: an arc keeps its turn about the image of its plane (a mirror turns it
         // round, which the image normal shows).
         public CurveSegment TransformBy(Matrix3d m)

@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         Point3d position;
 
-        public DBPoint() { }
         public DBPoint(Point3d position) { this.position = position; }
 
         public Point3d Position { get => position; set { AssertWriteEnabled(); position = value; } }

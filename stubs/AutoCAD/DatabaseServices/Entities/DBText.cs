@@ -81,7 +81,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         bool LeftBase => horizontalMode == TextHorizontalMode.TextLeft && verticalMode == TextVerticalMode.TextBase;
-        Point3d Anchor => LeftBase ? position : alignmentPoint;
         internal double BoxWidth => textString.Length * height * widthFactor * CharWidth;
 
         CoordinateSystem3d Ocs => new Plane(Point3d.Origin, normal).GetCoordinateSystem();

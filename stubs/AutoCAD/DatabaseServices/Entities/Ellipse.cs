@@ -15,12 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Vector3d normal, major;
         double ratio, start, end;
 
-        internal Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
-        {
-            this.center = center; normal = unitNormal.GetNormal(); major = majorAxis; ratio = radiusRatio;
-            start = startAngle; end = endAngle > startAngle ? endAngle : endAngle + 2 * Math.PI;
-        }
-
         int Chords => Math.Max(4, (int)Math.Ceiling(64 * (end - start) / (2 * Math.PI)));
         Point3d At(double t) => center + major * Math.Cos(t) + normal.CrossProduct(major) * (ratio * Math.Sin(t));
 

@@ -13,8 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         List<Point3d> verts = new List<Point3d>();
 
-        internal Mline(IEnumerable<Point3d> vertices) { verts.AddRange(vertices); }
-
         public int NumberOfVertices => verts.Count;
 
         public Point3d VertexAt(int index)

@@ -11,7 +11,7 @@ using Autodesk.AutoCAD.Runtime;
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     // Named by the plug-in (an alias) but not used: the kinds of polyline segment.
-    public enum PolylineSegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
+    public enum PolylineSegmentType { }
 
     [Serializable]
     public class Polyline : Curve

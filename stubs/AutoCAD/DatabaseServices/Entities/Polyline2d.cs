@@ -43,8 +43,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Vector3d normal = Vector3d.ZAxis;
         double elevation;
 
-        public Polyline2d() { }
-
         public Vector3d Normal => normal;
         public Poly2dType PolyType => Poly2dType.SimplePoly;
         public double Length => Vertices.Count < 2 ? 0 : TotalLength;

@@ -31,8 +31,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         OwnedObjects<PolylineVertex3d> vertices = new OwnedObjects<PolylineVertex3d>();
 
-        public Polyline3d() { }
-
         public Poly3dType PolyType => Poly3dType.SimplePoly;
         public double Length => Vertices.Count < 2 ? 0 : TotalLength;
 

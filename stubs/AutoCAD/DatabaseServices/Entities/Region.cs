@@ -11,8 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         List<Curve> boundary = new List<Curve>();
 
-        internal Region(IEnumerable<Curve> boundaryCurves) { foreach (var c in boundaryCurves) boundary.Add((Curve)c.Clone()); }
-
         public override void Explode(DBObjectCollection entitySet)
         {
             foreach (var c in boundary) entitySet.Add((Curve)c.Clone());

@@ -15,8 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         const int K = 16;
         List<Point3d> fit = new List<Point3d>();
 
-        internal Spline(IEnumerable<Point3d> fitPoints) { fit.AddRange(fitPoints); }
-
         public int NumFitPoints => fit.Count;
 
         public Point3d GetFitPointAt(int index)

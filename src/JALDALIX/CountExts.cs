@@ -128,6 +128,7 @@ namespace JALDALIX
                 Height = h,
                 TextString = "Tạo bởi Nhóm Công Cụ Tuyến - www.road-tools.example"
             };
+            txt.SetDatabaseDefaults();
             if (style_id != ObjectId.Null)
             {
                 txt.TextStyleId = style_id;
@@ -139,7 +140,6 @@ namespace JALDALIX
             // The parameter height only shifts the text down from pt; the text's top-left corner
             // sits there.
             txt.AlignmentPoint = new Point3d(pt.X, pt.Y - height, 0);
-            txt.SetDatabaseDefaults();
             txt.AdjustAlignment(Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase);
             txt.ToDatabase();
         }

@@ -79,8 +79,8 @@ namespace JALDALIX
                 var plyline = new Polyline();
                 var id = ObjectId.Null;
                 var polyl = (input as Polyline2d).Clone() as Polyline2d;
-                // id stays Null for an input already in a database, and Delete then does nothing.
-                if (input.ObjectId == ObjectId.Null)
+                // The clone is put in the database for ConvertFrom and deleted again after it.
+                if (polyl.ObjectId == ObjectId.Null)
                 {
                     id = polyl.ToDatabase();
                 }
@@ -150,6 +150,8 @@ namespace JALDALIX
                 {
                     obj = dbs2[0].FirstIntersects(dbs1[0], Intersect.OnBothOperands);
                 }
+                foreach (DBObject o in dbs1) o.Dispose();
+                foreach (DBObject o in dbs2) o.Dispose();
                 if (obj != null)
                 {
                     break;

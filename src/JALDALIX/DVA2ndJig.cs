@@ -45,6 +45,7 @@ namespace JALDALIX
             HasLic = Lics.CheckAll();
             moptions = options;
             IncreaseEnts = new DBObjectCollection();
+            BoundEnt?.Dispose();
             BoundEnt = _BoundEnt.Clone() as Curve;
             BoundEnt.ColorIndex = 4;
             c3.ColorIndex = 2;

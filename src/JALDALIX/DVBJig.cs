@@ -26,7 +26,7 @@ namespace JALDALIX
             var editor = Application.DocumentManager.MdiActiveDocument.Editor;
             var jppo = new JigPromptPointOptions(vie ? "\nXác định điểm đầu của thanh trượt" : "\nSpecify first point of slider");
             jppo.UserInputControls = UserInputControls.Accept3dCoordinates;
-            jppo.UserInputControls = UserInputControls.NullResponseAccepted;
+            jppo.UserInputControls |= UserInputControls.NullResponseAccepted;
             DVA1stJig jig = new DVA1stJig(bound, jppo);
             var rst = Application.DocumentManager.MdiActiveDocument.Editor.Drag(jig);
             if (rst.Status == PromptStatus.OK) p1 = jig.dragPoint;

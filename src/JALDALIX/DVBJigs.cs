@@ -19,7 +19,7 @@ namespace JALDALIX
             var jpo = new JigPromptPointOptions(Defs.vie ? "\nXác định điểm lý trình" : "\nSpecify station point");
             jpo.UserInputControls = UserInputControls.Accept3dCoordinates;
 
-            jpo.UserInputControls = UserInputControls.NullResponseAccepted;
+            jpo.UserInputControls |= UserInputControls.NullResponseAccepted;
             // The side counts as confirmed only if Left or Right is chosen during this prompt.
             Confirmleft = false;
             jpo.Keywords.Add("Offset");
@@ -111,6 +111,7 @@ namespace JALDALIX
                     if (res3 != PromptStatus.OK)
                         return res3;
                     TENDIAVAT = Regs.Get("MIVELIA\\Road\\JALDALIX", nameof(TENDIAVAT), "MIVELIA số 01", RegTFType.YesNo);
+                    jpt2 = new DVA2ndJig(bound, jpo);
                 }
                 else if (res2.StringResult.Equals("DIm"))
                 {

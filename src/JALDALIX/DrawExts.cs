@@ -136,8 +136,8 @@ namespace JALDALIX
                             if (ncv1breakp.Count > 1)
                             {
                                 todbs.Remove(ncv1fillet);
-                                ncv1fillet = p2t.Near(ncv1breakp.OfType<Arc>().ToArray());
-                                Arc ncv1fillet2 = p2t.Far(ncv1breakp.OfType<Arc>().ToArray());
+                                ncv1fillet = p1t.Near(ncv1breakp.OfType<Arc>().ToArray());
+                                Arc ncv1fillet2 = p1t.Far(ncv1breakp.OfType<Arc>().ToArray());
                                 ncv1fillet2.SetPropertiesFrom(cv1);
                                 ncv1fillet2.ToDatabase();
                                 todbs.Add(ncv1fillet);
@@ -297,6 +297,7 @@ namespace JALDALIX
                         if (aa1 > 1)
                         {
                             DBText text = new DBText();
+                            text.SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
                             // Characters outside the 0.00 placeholders are literal, so an area of
                             // 12.3 shows as "S=12.30m2".
                             text.TextString = aa1.ToString("S=0.00m2");
@@ -304,11 +305,10 @@ namespace JALDALIX
                             text.SetLayer("MIVELIA.JALDALIX.TEXT");
                             text.VerticalMode = TextVerticalMode.TextVerticalMid;
                             text.HorizontalMode = TextHorizontalMode.TextCenter;
-                            text.SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
-                            text.AdjustAlignment(HostApplicationServices.WorkingDatabase);
                             // With centred justification the text is placed by AlignmentPoint, not
                             // Position.
                             text.AlignmentPoint = pt1;
+                            text.AdjustAlignment(HostApplicationServices.WorkingDatabase);
                             // Readers of this label depend on this order: app name, edge midpoint,
                             // station, the value from GetStation, then Kc, B, R1, R2.
                             text.XData = new ResultBuffer(

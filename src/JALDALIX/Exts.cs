@@ -295,6 +295,7 @@ namespace JALDALIX
                         db = cv.GetOffsetCurves(-offset);
                         if (db.Count > 0)
                         {
+                            cv1.Dispose();
                             cv1 = db[0] as Curve;
                             return cv1;
                         }
@@ -311,6 +312,7 @@ namespace JALDALIX
                         db = cv.GetOffsetCurves(-offset);
                         if (db.Count > 0)
                         {
+                            cv1.Dispose();
                             cv1 = db[0] as Curve;
                             return cv1;
                         }
@@ -377,7 +379,7 @@ namespace JALDALIX
             AddKword(kwords, pks1.Keywords);
             // Keywords.Default must name one of the keywords, so a remembered value outside the
             // list is added as an extra keyword.
-            if (!kwords.Contains(Regs.Get<string>(path, kname, value)))
+            if (!kwords.Split(' ').Contains(Regs.Get<string>(path, kname, value)))
             {
                 pks1.Keywords.Add(Regs.Get<string>(path, kname, value));
             }

@@ -21,10 +21,11 @@ namespace JALDALIX
         {
             get
             {
-                // The sign art loads before the catalog and only once, because Reload resets only
-                // the catalog.
+                // The sign art loads after the catalog, whose Load clears LastError, and only once,
+                // because Reload resets only the catalog.
+                if (cat == null) cat = Load();
                 if (SignArtSet.Current == null) SignArtSet.Current = LoadArt();
-                return cat ?? (cat = Load());
+                return cat;
             }
         }
 

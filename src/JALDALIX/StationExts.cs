@@ -46,6 +46,7 @@ namespace JALDALIX
             // The path and the flattened curve are reversed together, so stations and the drawn
             // curve run the same way.
             if (reverse) { path = path.Reversed(); cv.ReverseCurve(); }
+            centerLine?.Dispose();
             centerLine = cv;
             align = new Alignment(path, startStation);
             owner = id.Database;

@@ -118,9 +118,9 @@ namespace JALDALIX
 
             for (int r = 0; r < countRow; r++)
             {
-                // Row 0 gets the label "STT" and later rows a two-digit number, so row 7 becomes
-                // "07" and row 120 stays "120".
-                if (stt) rows[r] = (r == 0 ? "STT\t" : r.ToString("00") + "\t") + rows[r];
+                // In the reserved numbering column, row 0 gets the label "STT" and later rows a
+                // two-digit number, so row 7 becomes "07" and row 120 stays "120".
+                if (countCol1 > countCol) rows[r] = (r == 0 ? "STT\t" : r.ToString("00") + "\t") + rows[r];
 
                 var cols = rows[r].Split('\t');
                 for (int c = 0; c < countCol1; c++)
@@ -233,19 +233,21 @@ namespace JALDALIX
                         dbs.Add(dbtitle);
                     }
                 }
-                else if (r == countRow - 1)
+                if (r == countRow - 1)
                 {
-                    ln = new Line(new Point3d(pt.X + colW[countCol1], pt.Y, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - remW, 0));
+                    // The last row's stacked lines add to the table height, as maxExH below does.
+                    double lastH = Enumerable.Range(0, countCol1).Max(c => ((dbtxts[r, c]?.Count ?? 1) - 1) * 2 * th);
+                    ln = new Line(new Point3d(pt.X + colW[countCol1], pt.Y, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - remW - lastH, 0));
                     ln.SetLayer("MIVELIA.JALDALIX.LINE");
                     ln.ColorIndex = 256;
                     dbs.Add(ln);
-                    ln = new Line(new Point3d(pt.X, pt.Y - rowH[countRow] - remW, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - remW, 0));
+                    ln = new Line(new Point3d(pt.X, pt.Y - rowH[countRow] - remW - lastH, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - remW - lastH, 0));
                     ln.SetLayer("MIVELIA.JALDALIX.LINE");
                     ln.ColorIndex = 256;
                     dbs.Add(ln);
                     for (int c = 0; c < countCol1; c++)
                     {
-                        ln = new Line(new Point3d(pt.X + colW[c], pt.Y, 0), new Point3d(pt.X + colW[c], pt.Y - rowH[countRow] - remW, 0));
+                        ln = new Line(new Point3d(pt.X + colW[c], pt.Y, 0), new Point3d(pt.X + colW[c], pt.Y - rowH[countRow] - remW - lastH, 0));
                         ln.SetLayer("MIVELIA.JALDALIX.LINE");
                         ln.ColorIndex = 256;
                         dbs.Add(ln);
@@ -319,7 +321,7 @@ namespace JALDALIX
             if (dbs.Count > 5)
             {
                 //Add adv
-                Extents3d ext = new Extents3d();
+                Extents3d ext = ((Curve)dbs[0]).Bounds.Value;
                 foreach (var dbc in dbs)
                 {
                     if (dbc is Curve)

@@ -25,8 +25,8 @@ namespace JALDALIX.Core
             Al = al;
             // The range is clamped to the alignment's stations, then swapped if reversed, so S1 <=
             // S2 always holds.
-            S1 = Math.Max(al.StartStation, s1 ?? al.StartStation);
-            S2 = Math.Min(al.EndStation, s2 ?? al.EndStation);
+            S1 = Math.Max(al.StartStation, Math.Min(al.EndStation, s1 ?? al.StartStation));
+            S2 = Math.Min(al.EndStation, Math.Max(al.StartStation, s2 ?? al.EndStation));
             if (S2 < S1) { var t = S1; S1 = S2; S2 = t; }
             WLeft = o.UnfoldLeft; WRight = o.UnfoldRight; Step = o.UnfoldStep;
             Map = new StraightMap

@@ -32,8 +32,9 @@ internal sealed class SignListWindow : JaldalixShellWindow
         BadgeLabel = "Biển báo"; BadgeLabelEn = "Signs"; RegistryKey = "JALDALIX.SignList";
         foreach (var r in initial ?? Enumerable.Empty<SignRow>()) rows.Add(SignRowVm.From(r));
         // Hooked after the initial rows are added, so those adds do not update the text; the
-        // Loaded handler does that once.
-        rows.CollectionChanged += (s, e) => UpdateInfo();
+        // Loaded handler does that once. Edits of any row update it too.
+        rows.CollectionChanged += (s, e) => { foreach (SignRowVm v in e.NewItems ?? new SignRowVm[0]) v.PropertyChanged += (_, __) => UpdateInfo(); UpdateInfo(); };
+        foreach (var v in rows) v.PropertyChanged += (_, __) => UpdateInfo();
         var root = new DockPanel();
         var bar = new WrapPanel { Margin = new Thickness(0, 0, 0, 10) };
         bar.Children.Add(Btn("＋ Thêm dòng", "＋ Add row", (_, __) => AddRow(null)));

@@ -325,7 +325,7 @@ namespace JALDALIX.Core.Qc41
         /// 0.72) = 0.8 m.
         /// </summary>
         public static double Spacing(PostDef p, double panelWidth)
-            => p.Posts >= 2 ? (p.Spacing > 0 ? p.Spacing : Math.Max(p.Footing.Width + 0.2, 0.6 * panelWidth)) : 0;
+            => p.Posts >= 2 ? (p.Spacing > 0 ? p.Spacing : Math.Max((p.Footing ?? new FootingDef()).Width + 0.2, 0.6 * panelWidth)) : 0;
 
         public static TypicalQty Quantity(Qc41Catalog cat, SignDef def, SignLook l, double size, PostDef p, bool urban)
         {

@@ -1,6 +1,7 @@
 // Stand-in for Autodesk.AutoCAD.DatabaseServices.Extents3d (AutoCAD .NET API; the real type lives
-// in DatabaseServices, as the callers' ACDB.Extents3d shows). A mutable box: new Extents3d() is
-// empty (min 1e20, max -1e20) until points or extents are added. Not Autodesk's code.
+// in DatabaseServices, as the callers' ACDB.Extents3d shows). A mutable box: as in AutoCAD, new
+// Extents3d() is a zero box at the origin, which added points and extents widen; the stand-in's own
+// sums start from Empty (min 1e20, max -1e20) instead. Not Autodesk's code.
 using System;
 using Autodesk.AutoCAD.Geometry;
 
@@ -10,23 +11,26 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public struct Extents3d
     {
         Point3d min, max;
-        bool set;
+        bool empty;
 
-        public Extents3d(Point3d min, Point3d max) { this.min = min; this.max = max; set = true; }
+        public Extents3d(Point3d min, Point3d max) { this.min = min; this.max = max; empty = false; }
 
-        public Point3d MinPoint => set ? min : new Point3d(1e20, 1e20, 1e20);
-        public Point3d MaxPoint => set ? max : new Point3d(-1e20, -1e20, -1e20);
+        // No box yet: the first point or extents added become it.
+        internal static Extents3d Empty => new Extents3d { empty = true };
+
+        public Point3d MinPoint => empty ? new Point3d(1e20, 1e20, 1e20) : min;
+        public Point3d MaxPoint => empty ? new Point3d(-1e20, -1e20, -1e20) : max;
 
         public void AddPoint(Point3d p)
         {
-            if (!set) { min = max = p; set = true; return; }
+            if (empty) { min = max = p; empty = false; return; }
             min = new Point3d(Math.Min(min.X, p.X), Math.Min(min.Y, p.Y), Math.Min(min.Z, p.Z));
             max = new Point3d(Math.Max(max.X, p.X), Math.Max(max.Y, p.Y), Math.Max(max.Z, p.Z));
         }
 
         public void AddExtents(Extents3d e)
         {
-            if (!e.set) return;
+            if (e.empty) return;
             AddPoint(e.min);
             AddPoint(e.max);
         }
@@ -34,9 +38,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // The box around the eight transformed corners.
         public void TransformBy(Matrix3d m)
         {
-            if (!set) return;
+            if (empty) return;
             Point3d a = min, b = max;
-            set = false;
+            empty = true;
             for (int i = 0; i < 8; i++)
                 AddPoint(new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z).TransformBy(m));
         }

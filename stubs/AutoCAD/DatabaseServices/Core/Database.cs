@@ -85,7 +85,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         Extents3d SpaceExtents(long space)
         {
-            var ext = new Extents3d();
+            var ext = Extents3d.Empty;
             foreach (ObjectId id in (BlockTableRecord)objects[space])
             {
                 var b = (Find(id.Value) as Entity)?.Bounds;

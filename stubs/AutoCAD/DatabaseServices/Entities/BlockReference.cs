@@ -73,7 +73,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 bool any = false;
                 var m = BlockTransform;
                 foreach (var x in DefinitionEntities())

@@ -281,7 +281,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get
             {
                 if (Segments.Count == 0) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidExtents, DxfName + " has no geometry");
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 foreach (var s in Segments) s.AddTo(ref e);
                 return e;
             }

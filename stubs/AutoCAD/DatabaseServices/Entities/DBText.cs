@@ -127,7 +127,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get
             {
                 if (textString.Length == 0) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidExtents, "Empty text has no extents");
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 foreach (var p in Box()) e.AddPoint(p);
                 return e;
             }

@@ -53,7 +53,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 foreach (var s in Lines()) s.AddTo(ref e);
                 return e;
             }

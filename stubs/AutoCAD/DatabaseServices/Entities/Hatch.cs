@@ -272,7 +272,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 bool any = false;
                 foreach (var l in loops) foreach (var s in l.Segments()) { s.AddTo(ref e); any = true; }
                 if (!any) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidExtents, "A hatch without loops has no extents");

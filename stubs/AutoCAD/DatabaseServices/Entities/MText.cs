@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 if (Lines.Length == 0) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.InvalidExtents, "Empty MText has no extents");
                 Vector3d x = XDir * Width, y = -YDir * Height;
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 foreach (var p in new[] { location, location + x, location + x + y, location + y }) e.AddPoint(p);
                 return e;
             }

@@ -26,7 +26,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get
             {
                 if (verts.Count == 0) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidExtents, "Empty multiline");
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 foreach (var p in verts) e.AddPoint(p);
                 return e;
             }

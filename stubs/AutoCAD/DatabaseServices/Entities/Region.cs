@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                var e = new Extents3d();
+                var e = Extents3d.Empty;
                 foreach (var c in boundary) e.AddExtents(c.GeometricExtents);
                 return e;
             }

@@ -140,7 +140,8 @@ namespace lorlaVik
             double num = def;
             try
             {
-                double.TryParse(obj.ToString(), out num);
+                // TryParse sets num to 0 when it fails, so the default is put back.
+                if (!double.TryParse(obj.ToString(), out num)) num = def;
             }
             catch
             {
@@ -151,7 +152,7 @@ namespace lorlaVik
         public static int ToInt(this string str, int def = 0)
         {
             int val = def;
-            int.TryParse(str, out val);
+            if (!int.TryParse(str, out val)) val = def;
             return val;
         }
 

@@ -16,9 +16,11 @@ namespace lorlaVik.AutoCad
         // Convert a collection of points to an Extents3d object
         public static ACDB.Extents3d GetExtents3d(this IEnumerable<ACGEO.Point3d> pol)
         {
-            var e3d = new ACDB.Extents3d();
-            // ToList walks the sequence once, and each point widens the extents.
-            pol.ToList().ForEach(x => e3d.AddPoint(x));
+            // ToList walks the sequence once. The extents start at the first point, not at the
+            // origin where a default Extents3d sits, and each point widens them.
+            var pts = pol.ToList();
+            var e3d = pts.Count > 0 ? new ACDB.Extents3d(pts[0], pts[0]) : new ACDB.Extents3d();
+            pts.ForEach(x => e3d.AddPoint(x));
             return e3d;
         }
 
@@ -834,20 +836,20 @@ namespace lorlaVik.AutoCad
                     }
                     if (pts.Count > vertexIds.Count)
                     {
-                        var bt = (ACDB.BlockTableRecord)tr.GetObject(ACDB.HostApplicationServices.WorkingDatabase.CurrentSpaceId, ACDB.OpenMode.ForWrite, false, true);
                         for (int i = vertexIds.Count; i < pts.Count; i++)
                         {
+                            // A vertex belongs to its polyline alone, so it is appended there and
+                            // not to the space.
                             var v = new ACDB.Vertex2d(pts[i], 0, 0, 0, 0 );
-                            bt.AppendEntity(v);
-                            tr.AddNewlyCreatedDBObject(v, true);
                             pl2.AppendVertex(v);
+                            tr.AddNewlyCreatedDBObject(v, true);
                         }
                     }
                     else
                     {
                         for (int i = pts.Count; i < vertexIds.Count; i++)
                         {
-                            var delVtx = tr.GetObject(vertexIds[pts.Count], ACDB.OpenMode.ForWrite, false, true) as ACDB.Vertex2d;
+                            var delVtx = tr.GetObject(vertexIds[i], ACDB.OpenMode.ForWrite, false, true) as ACDB.Vertex2d;
                             delVtx.Erase(true);
                         }
                     }
@@ -871,19 +873,17 @@ namespace lorlaVik.AutoCad
                         {
                             for (int i = pts.Count; i < vertexIds.Count; i++)
                             {
-                                var delVtx = (ACDB.PolylineVertex3d)tr.GetObject(vertexIds[pts.Count], ACDB.OpenMode.ForWrite, false, true);
+                                var delVtx = (ACDB.PolylineVertex3d)tr.GetObject(vertexIds[i], ACDB.OpenMode.ForWrite, false, true);
                                 delVtx.Erase(true);
                             }
                         }
                         else
                         {
-                            var bt = (ACDB.BlockTableRecord)tr.GetObject(ACDB.HostApplicationServices.WorkingDatabase.CurrentSpaceId, ACDB.OpenMode.ForWrite, false, true);
                             for (int i = vertexIds.Count; i < pts.Count; i++)
                             {
                                 var v = new ACDB.PolylineVertex3d(pts[i]);
-                                bt.AppendEntity(v);
-                                tr.AddNewlyCreatedDBObject(v, true);
                                 pl3.AppendVertex(v);
+                                tr.AddNewlyCreatedDBObject(v, true);
                             }
                         }
 
@@ -903,7 +903,9 @@ namespace lorlaVik.AutoCad
                             var cr = obj as ACDB.Circle;
                             if (cr != null)
                             {
-                                pts.Add(cr.Center);
+                                // A circle is moved so that its centre, its one point in
+                                // Coordinates, lies on the first point.
+                                cr.Center = pts[0];
                             }
                             else
                             {
@@ -911,15 +913,11 @@ namespace lorlaVik.AutoCad
                                 var ent = obj as ACDB.Entity;
                                 if (ent != null)
                                 {
-                                    ACDB.Extents3d ext = ent.GeometricExtents;
-                                    ext.TransformBy(ucs);
-                                    ACGEO.Point3d PT1 = ext.MinPoint;
-                                    ACGEO.Point3d PT2 = ext.MaxPoint;
-                                    pts.Add(PT1);
-                                    pts.Add(new ACGEO.Point3d(PT1.X, PT2.Y, 0));
-                                    pts.Add(PT2);
-                                    pts.Add(new ACGEO.Point3d(PT2.X, PT1.Y, 0));
-                                    pts.Add(PT1);
+                                    // Any other entity is moved whole so that its first point in
+                                    // Coordinates (a block's position, a text's base point, the
+                                    // min corner of the extents for types without their own)
+                                    // lies on the first point.
+                                    ent.TransformBy(ACGEO.Matrix3d.Displacement(pts[0] - Coordinates(ent)[0]));
                                 }
                             }
 

@@ -51,7 +51,8 @@ namespace lorlaVik.AutoCad
         #region Editor environment
         public static Editor Editor
         {
-            get { return Document.Editor; }
+            // Null when no drawing is open, so Princ and WriteLine then show nothing.
+            get { return Document?.Editor; }
         }
         #endregion
         #endregion

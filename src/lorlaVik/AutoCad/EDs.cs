@@ -222,6 +222,9 @@ namespace lorlaVik.AutoCad
                     Matrix3d matWCS2DCS = Matrix3d.PlaneToWorld(view.ViewDirection);
                     matWCS2DCS = Matrix3d.Displacement(view.Target - Point3d.Origin) * matWCS2DCS;
                     matWCS2DCS = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * matWCS2DCS;
+                    // As in Zoom, the matrix built above maps display coordinates to world; its
+                    // inverse takes the world point into the view coordinates CenterPoint uses.
+                    matWCS2DCS = matWCS2DCS.Inverse();
                     Point2d oNewPt = new Point2d();
                     // Only a point off the origin is transformed. With the default 0,0, the view
                     // centre becomes display point 0,0.

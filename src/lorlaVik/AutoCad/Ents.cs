@@ -53,14 +53,20 @@ public static class Ents
     public static Extents3d GeometricExtents(DBObjectCollection dbs)
     {
         // Entities without bounds are skipped. An empty collection, or one with no bounded entity,
-        // returns the untouched default extents.
+        // returns the untouched default extents. The first bounds replace that default box, which
+        // sits at the origin.
         var extents = new Extents3d();
+        var first = true;
         foreach (var item in dbs)
         {
             var ent = item as DBObject as Entity;
             if (ent != null)
                 if (ent.Bounds.HasValue)
-                    extents.AddExtents(ent.Bounds.Value);
+                {
+                    if (first) extents = ent.Bounds.Value;
+                    else extents.AddExtents(ent.Bounds.Value);
+                    first = false;
+                }
         }
         return extents;
     }
@@ -276,7 +282,9 @@ public static class Ents
             if (mtext != null)
                 mtext.Contents = str;
             DBText dbt = ent as DBText;
-            if (dbt != null)
+            // An attribute definition is a DBText too; its default text is left as it is, as
+            // the read above gives its Tag.
+            if (dbt != null && attdef == null)
                 dbt.TextString = str;
         }
         return "";
@@ -296,14 +304,16 @@ public static class Ents
     public static int MoveAndExtend(this Line obj, Curve BoundaryObj, Vector3d v3d, ref Point3dCollection outpts)
     {
         // Each pass shifts the line by v3d again and refits it. The loop stops at the first
-        // shifted position that does not meet the boundary in exactly two points. Two points are
-        // added per pass, and the pass count is returned.
+        // shifted position that does not meet the boundary in exactly two points, or after one
+        // pass when v3d is too short to move the line. Two points are added per pass, and the
+        // pass count is returned.
         int i = 0;
         while (obj.MoveAndExtend(BoundaryObj, v3d))
         {
             outpts.Add(obj.StartPoint);
             outpts.Add(obj.EndPoint);
             i++;
+            if (v3d.Length <= 1e-10) break;
         }
         return i;
     }

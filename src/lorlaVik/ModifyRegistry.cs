@@ -83,7 +83,7 @@ namespace lorlaVik
             // Opening the registry key
             RegistryKey rk = baseRegistryKey;
             // Open a subKey as read-only
-            RegistryKey sk1 = rk.OpenSubKey(subKey);
+            using RegistryKey sk1 = rk.OpenSubKey(subKey);
             // If the RegistrySubKey doesn't exist -> (null)
             if (sk1 == null)
             {
@@ -116,7 +116,7 @@ namespace lorlaVik
             // Opening the registry key
             RegistryKey rk = baseRegistryKey;
             // Open a subKey as read-only
-            RegistryKey sk1 = rk.OpenSubKey(subKey);
+            using RegistryKey sk1 = rk.OpenSubKey(subKey);
             // If the RegistrySubKey doesn't exist -> (null)
             if (sk1 == null)
             {
@@ -156,7 +156,7 @@ namespace lorlaVik
                 // I have to use CreateSubKey
                 // (create or open it if already exits),
                 // 'cause OpenSubKey open a subKey as read-only
-                RegistryKey sk1 = rk.CreateSubKey(subKey);
+                using RegistryKey sk1 = rk.CreateSubKey(subKey);
                 // Save the value
                 sk1.SetValue(KeyName.ToUpper(), Value);
                 return true;
@@ -175,9 +175,9 @@ namespace lorlaVik
             {
                 // Setting
                 RegistryKey rk = baseRegistryKey;
-                // CreateSubKey creates the key as a side effect when it is missing. Deleting a
-                // value that does not exist throws, so this returns false.
-                RegistryKey sk1 = rk.CreateSubKey(subKey);
+                // The key is opened for write and not created, so a missing key is left missing.
+                // Deleting a value that does not exist throws, so this returns false.
+                using RegistryKey sk1 = rk.OpenSubKey(subKey, true);
                 // If the RegistrySubKey doesn't exists -> (True)
                 if (sk1 == null)
                 {
@@ -203,8 +203,10 @@ namespace lorlaVik
                 // Setting
                 RegistryKey rk = baseRegistryKey;
                 // If the RegistryKey exists, I delete it
-                if (rk.OpenSubKey(subKey) != null)
+                RegistryKey sk1 = rk.OpenSubKey(subKey);
+                if (sk1 != null)
                 {
+                    sk1.Close();
                     rk.DeleteSubKeyTree(subKey);
                 }
                 return true;
@@ -227,7 +229,7 @@ namespace lorlaVik
                 // Setting
                 RegistryKey rk = baseRegistryKey;
                 // Returns 0 both for a key with no subkeys and for a missing or unreadable key.
-                RegistryKey sk1 = rk.OpenSubKey(subKey);
+                using RegistryKey sk1 = rk.OpenSubKey(subKey);
                 // If the RegistryKey exists...
                 if (sk1 != null)
                 {
@@ -256,7 +258,7 @@ namespace lorlaVik
                 // Setting
                 RegistryKey rk = baseRegistryKey;
                 // Returns 0 both for a key with no values and for a missing or unreadable key.
-                RegistryKey sk1 = rk.OpenSubKey(subKey);
+                using RegistryKey sk1 = rk.OpenSubKey(subKey);
                 // If the RegistryKey exists...
                 if (sk1 != null)
                 {
@@ -285,7 +287,7 @@ namespace lorlaVik
                 RegistryKey rk = baseRegistryKey;
                 // Returns null, not an empty array, for a missing key or on error, so callers must
                 // check before enumerating.
-                RegistryKey sk1 = rk.OpenSubKey(subKey);
+                using RegistryKey sk1 = rk.OpenSubKey(subKey);
                 // If the RegistryKey exists...
                 if (sk1 != null)
                 {
@@ -313,7 +315,7 @@ namespace lorlaVik
                 // Setting
                 RegistryKey rk = baseRegistryKey;
                 // Uses the same null convention as Subkeys.
-                RegistryKey sk1 = rk.OpenSubKey(subKey);
+                using RegistryKey sk1 = rk.OpenSubKey(subKey);
                 // If the RegistryKey exists...
                 if (sk1 != null)
                 {

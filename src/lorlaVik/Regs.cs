@@ -259,8 +259,9 @@ namespace lorlaVik
                 foreach (Object item in objs)
                 {
                     // Keeps the first occurrence of each text in the original order. For example,
-                    // values "a", "b", "a" give ["a", "b"].
-                    if (!names.Contains(item.ToString()))
+                    // values "a", "b", "a" give ["a", "b"]. Null entries, from failed reads, are
+                    // skipped.
+                    if (item != null && !names.Contains(item.ToString()))
                     {
                         names.Add(item.ToString());
                     }

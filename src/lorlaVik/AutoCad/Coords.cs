@@ -693,8 +693,8 @@ namespace lorlaVik.AutoCad
                                                         {
                                                             ACDB.DBObjectCollection ents = new ACDB.DBObjectCollection();
                                                             // Exploded boundary curves are read through this
-                                                            // same method. Points already collected are skipped,
-                                                            // so shared corners appear once.
+                                                            // same method, then disposed. Points already collected
+                                                            // are skipped, so shared corners appear once.
                                                             rg.Explode(ents);
                                                             foreach (ACDB.DBObject o in ents)
                                                             {
@@ -709,6 +709,7 @@ namespace lorlaVik.AutoCad
                                                                         }
                                                                     }
                                                                 }
+                                                                o.Dispose();
                                                             }
                                                         }
 

@@ -102,10 +102,9 @@ public static class Sysvar
     /// <returns></returns>
     public static string Luprec(this double value, int min = -1)
     {
-        // A positive min is used directly as the precision. Otherwise, Max returns LUPREC unless
-        // LUPREC is lower than min. For example, 12.3456 with LUPREC 2 gives "12.35", and with min
-        // 3 it gives "12.346".
-        var luprec = min <= 0 ? Math.Max(min, Sysvar.Int("LUPREC")) : min;
+        // Max returns LUPREC unless LUPREC is lower than min, so a negative min leaves LUPREC. For
+        // example, 12.3456 with LUPREC 2 gives "12.35", and with min 3 it gives "12.346".
+        var luprec = Math.Max(min, Sysvar.Int("LUPREC"));
         return value.ToString("F" + luprec);
     }
     #endregion General interpreter

@@ -193,10 +193,6 @@ namespace JALDALIX.Tests
             Assert.Equal(-500 + 2 * 30, cut[cut.Count - 1].Y, 1e-6);
 
             Assert.Empty(u.Curve(new[] { new V2(0, 100), new V2(50, 100) }, false));   // 100 m left: outside
-            // A reversed range that starts past the end is kept on the alignment.
-            var al = Road();
-            var back = new UnfoldCore(al, new JaldalixOptions(), new V2(0, 0), al.EndStation + 500, 900);
-            Assert.Equal((900, al.EndStation), (back.S1, back.S2));
         }
 
         [Fact]

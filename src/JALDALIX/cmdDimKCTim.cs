@@ -8,7 +8,6 @@ using MIVELIA.Road;
 using JALDALIX.Core;
 using lorlaVik;
 using lorlaVik.AutoCad;
-using lorlaVik.Mofifies;
 using LMAN;
 
 namespace JALDALIX

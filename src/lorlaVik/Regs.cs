@@ -135,13 +135,13 @@ namespace lorlaVik
             return false;
         }
 
-        public static double ToDouble(this string obj, double def = 0)
+        public static double ToDouble(this string str, double def = 0)
         {
             double num = def;
             try
             {
                 // TryParse sets num to 0 when it fails, so the default is put back.
-                if (!double.TryParse(obj.ToString(), out num)) num = def;
+                if (!double.TryParse(str, out num)) num = def;
             }
             catch
             {
@@ -428,14 +428,13 @@ namespace lorlaVik
         /// <returns></returns>
         public static Dictionary<string, object> GetRegistry(string kpath)
         {
-            string path = kpath;
             Dictionary<String, Object> dicValues = new Dictionary<string, object>();
-            ModifyRegistry regedit = new ModifyRegistry(path);
-            string[] veal = regedit.Subvalues();
+            ModifyRegistry regedit = new ModifyRegistry(kpath);
+            string[] names = regedit.Subvalues();
             // Subvalues gives null for a missing key, which yields an empty dictionary.
-            if (veal != null && veal.Length > 0)
+            if (names != null && names.Length > 0)
             {
-                foreach (string item in veal)
+                foreach (string item in names)
                 {
                     object obj = regedit.Readobject(item);
                     if (obj != null)

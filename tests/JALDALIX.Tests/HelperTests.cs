@@ -24,13 +24,13 @@ namespace JALDALIX.Tests
         }
 
         [Fact]
-        public void ZomToHere_centres_the_view_on_the_point_when_the_target_is_off_the_origin()
+        public void ZoomToHere_centres_the_view_on_the_point_when_the_target_is_off_the_origin()
         {
             var ed = TestHost.Start().Document.Editor;
             var v = ed.GetCurrentView();
             v.Target = P(100, 50);
             ed.SetCurrentView(v);
-            ed.ZomToHere(130, 60);
+            ed.ZoomToHere(130, 60);
             Assert.Equal((30.0, 10.0), (ed.GetCurrentView().CenterPoint.X, ed.GetCurrentView().CenterPoint.Y));
         }
 

@@ -568,7 +568,7 @@ namespace lorlaVik.AutoCad
                         // polyline and read through the Polyline branch. The object passed in is
                         // left unchanged.
                         pl2 = pl2.Clone() as ACDB.Polyline2d;
-                        ACDB.ObjectId oid = (pl2 as ACDB.DBObject).ToDatabase();
+                        ACDB.ObjectId oid = pl2.ToDatabase();
                         poly.ConvertFrom(pl2, false);
                         rcol = Coordinates(poly);
                         EDs.Delete(oid);
@@ -604,8 +604,8 @@ namespace lorlaVik.AutoCad
                         else
                         {
                             var poly = new ACDB.Polyline();
-                            pl3 = pl3.Clone() as ACDB.Polyline3d; ;
-                            ACDB.ObjectId oid = (pl3 as ACDB.DBObject).ToDatabase();
+                            pl3 = pl3.Clone() as ACDB.Polyline3d;
+                            ACDB.ObjectId oid = pl3.ToDatabase();
                             poly.ConvertFrom(pl3, false);
                             rcol = Coordinates(poly);
                             EDs.Delete(oid);

@@ -206,7 +206,7 @@ namespace lorlaVik.AutoCad
         /// <param name="ed"></param>
         /// <param name="x"></param>
         /// <param name="y"></param>
-        public static void ZomToHere(this Editor ed, double x = 0, double y = 0)
+        public static void ZoomToHere(this Editor ed, double x = 0, double y = 0)
         {
             Point3d oPt = new Point3d(x, y, 0);
 

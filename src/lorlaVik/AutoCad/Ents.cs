@@ -59,7 +59,7 @@ public static class Ents
         var first = true;
         foreach (var item in dbs)
         {
-            var ent = item as DBObject as Entity;
+            var ent = item as Entity;
             if (ent != null)
                 if (ent.Bounds.HasValue)
                 {
@@ -133,17 +133,17 @@ public static class Ents
     public static ObjectId OwnerId(ObjectId m_objId)
     {
         // The current space id is the result when the id does not open as an Entity.
-        ObjectId blockname = Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId;
+        ObjectId ownerId = Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId;
         using (var tr = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
         {
             var obj = tr.GetObject(m_objId, OpenMode.ForRead) as Entity;
             if (obj != null)
             {
-                blockname = obj.OwnerId;
+                ownerId = obj.OwnerId;
             }
             tr.Abort();
         }
-        return blockname;
+        return ownerId;
     }
 
     /// <summary>

@@ -76,12 +76,11 @@ namespace lorlaVik.AutoCad
         #region Member of All
         public static void ClassPrinc(this object o, string name = "", bool full = true)
         {
-            // Prints nothing unless the developer flag is set. Both values of full give the same
-            // output.
+            // Prints nothing unless the developer flag is set. full does not change the output.
             if (notdevelop || o == null) return;
             if (name != "")
                 ("\n" + name + ": ").WriteLine();
-            (full ? o.ToString() : o.ToString()).WriteLine();
+            o.ToString().WriteLine();
         }
         /// <summary>
         /// Tüm objeleri alarak Command penceresine ekrana bastırır.
@@ -92,7 +91,7 @@ namespace lorlaVik.AutoCad
         {
             // Output only for developers. WriteLine below prints regardless of the flag.
             if (notdevelop || o == null) return;
-            string msg = (o ?? "").PrincToString(name);
+            string msg = o.PrincToString(name);
             // An empty point collection or list formats to "", so nothing is recorded or printed.
             if (msg != "")
             {
@@ -105,7 +104,7 @@ namespace lorlaVik.AutoCad
         public static void WriteLine(this object o,string name = "")
         {
             if (o == null ) return;
-            string msg = (o ?? "").PrincToString(name);
+            string msg = o.PrincToString(name);
             if (msg != "")
             {
                 Messages.Add(msg);

@@ -52,7 +52,7 @@ namespace JALDALIX
                         // because their vertices are separate objects. Fitted or splined ones are
                         // sampled.
                         if (p2.PolyType != Poly2dType.SimplePoly || tr == null) break;
-                        var id2 = p2.ObjectId; if (id2.IsNull || Math.Abs(p2.Normal.Z) < 0.999999999) break;
+                        if (p2.ObjectId.IsNull || Math.Abs(p2.Normal.Z) < 0.999999999) break;
                         double b2 = p2.Normal.Z < 0 ? -1 : 1;
                         var pts = new List<V2>(); var bt = new List<double>();
                         foreach (ObjectId vid in p2)
@@ -64,7 +64,7 @@ namespace JALDALIX
                     // 3D vertices carry no bulge and their Z is dropped.
                     case Polyline3d p3:
                         if (p3.PolyType != Poly3dType.SimplePoly || tr == null) break;
-                        var id3 = p3.ObjectId; if (id3.IsNull) break;
+                        if (p3.ObjectId.IsNull) break;
                         var q = new List<V2>();
                         foreach (ObjectId vid in p3)
                         {

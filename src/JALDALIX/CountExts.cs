@@ -15,7 +15,7 @@ namespace JALDALIX
 {
     static class CountExts
     {
-        public static void Tong_hop_Vuot_duong_Ngang(this Editor ed)
+        public static void Tong_hop_Ly_trinh(this Editor ed)
         {
             ed.WriteMessage("\nChương trình Tổng hợp Lý trình tuyến - Nhóm Công Cụ Tuyến.");
             ed.WriteMessage("\nNgày xuất bản: " + Build.Date.ToString());
@@ -29,8 +29,8 @@ namespace JALDALIX
             var psr1 = ed.GetSelection(new SelectionFilter(new TypedValue[]
             {
                 new TypedValue(0, "TEXT"),
-                new TypedValue(-3),
-                new TypedValue(1001, "MIVELIA.JALDALIX.TEXT")
+                new TypedValue((int)DxfCode.XDataStart),
+                new TypedValue((int)DxfCode.ExtendedDataRegAppName, "MIVELIA.JALDALIX.TEXT")
             }));
             if (psr1.Status != PromptStatus.OK)
             {
@@ -39,7 +39,6 @@ namespace JALDALIX
             else
             {
                 List<ObjectId> ids = psr1.Value.GetObjectIds().ToList();
-                DBObjectCollection txts = new DBObjectCollection();
                 var rows = new List<(double x, List<string> cells)>();
                 var inv = CultureInfo.InvariantCulture;
                 using (var tr = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
@@ -116,9 +115,7 @@ namespace JALDALIX
         }
         public static void Draw_AR_Channel(this Editor ed, Point3d pt, double height = 1.0)
         {
-            ObjectId style_id = ObjectId.Null;
-
-            style_id = AddTextStyle("MIVELIA.VDN.ST", "calibri.ttf", false);
+            ObjectId style_id = AddTextStyle("MIVELIA.VDN.ST", "calibri.ttf", false);
 
             // The stored height is clamped to at least 0.01, so a zero or negative value never
             // becomes the text height.
@@ -149,10 +146,10 @@ namespace JALDALIX
         /// </summary>
         public static ObjectId AddTextStyle(string textstylename, string font = "Arial.ttf", bool cmdecho = false)
         {
-            Document doc = (Document)Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            Transaction tr = (Transaction)db.TransactionManager.StartTransaction();
+            Transaction tr = db.TransactionManager.StartTransaction();
             using (tr)
             {
                 var txStyleTbl = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);

@@ -5,9 +5,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Acap = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.AutoCAD.Colors;
 
 namespace JALDALIX
@@ -193,13 +191,12 @@ namespace JALDALIX
             }
             if (trim)
             {
-                Curve cv_0 = line1;
-                var pts_10 = new Point3dCollection();
-                pts_10.Add(pi);
+                var cut1 = new Point3dCollection();
+                cut1.Add(pi);
                 // Each curve is split at its tangent point and the piece lying away from the weld
                 // point pt is kept, carrying the source XData. If every piece touches pt within
                 // 0.0001, newobj1 keeps its incoming value.
-                foreach (Curve ccv in cv_0.BreakByPoints(pts_10))  //打断
+                foreach (Curve ccv in line1.BreakByPoints(cut1))  //打断
                 {
                     if (ccv.MinDist(pt, false) < 0.0001) continue;
                     newobj1 = ccv;
@@ -207,10 +204,9 @@ namespace JALDALIX
                     break;
                 }
 
-                Curve cv_1 = line2;
-                Point3dCollection pts_1 = new Point3dCollection();
-                pts_1.Add(pj);
-                foreach (Curve ccv in cv_1.BreakByPoints(pts_1))  //打断
+                Point3dCollection cut2 = new Point3dCollection();
+                cut2.Add(pj);
+                foreach (Curve ccv in line2.BreakByPoints(cut2))  //打断
                 {
                     if (ccv.MinDist(pt, false) < 0.0001) continue;
                     newobj2 = ccv;
@@ -384,8 +380,7 @@ namespace JALDALIX
 
         public static Point3d? FirstIntersects(this DBObject db1, DBObject db2, Intersect itype = Intersect.OnBothOperands)
         {
-            Point3dCollection pts = new Point3dCollection();
-            pts = db1.IntersectWith(db2, itype);
+            Point3dCollection pts = db1.IntersectWith(db2, itype);
             if (pts != null && pts.Count > 0)
             {
                 // In an extend mode, the point chosen is the one needing the least extension,
@@ -489,7 +484,7 @@ namespace JALDALIX
                 {
                     foreach (var item in mcurve.BreakByPoints(pts))
                     {
-                        dbs.Add(item as DBObject);
+                        dbs.Add(item);
                     }
                 }
             }
@@ -547,11 +542,11 @@ namespace JALDALIX
         }
 
         /// <summary>
-        /// Both bounds are open: a value exactly epxilon away does not count as equal.
+        /// Both bounds are open: a value exactly epsilon away does not count as equal.
         /// </summary>
-        public static bool Eq(this double a, double value, double epxilon = 0.1)
+        public static bool Eq(this double a, double value, double epsilon = 0.1)
         {
-            return a > value - epxilon && a < value + epxilon;
+            return a > value - epsilon && a < value + epsilon;
         }
 
         public static DBObjectCollection Clone(this DBObjectCollection dbs)

@@ -26,11 +26,11 @@ namespace JALDALIX
         /// </summary>
         static Curve BoundEnt;
         public static double Textheight { get => JaldalixSettings.Current.TextHeight; set => JaldalixSettings.Current.TextHeight = Math.Max(0.0001, value); }
-        public static double sArrow { get => JaldalixSettings.Current.ArrowScale; set => JaldalixSettings.Current.ArrowScale = Math.Max(1, value); }
+        public static double ArrowScale { get => JaldalixSettings.Current.ArrowScale; set => JaldalixSettings.Current.ArrowScale = Math.Max(1, value); }
         /// <summary>
         /// Arrow length. Example: scale 3 × text height 2.5 = 7.5 drawing units.
         /// </summary>
-        public static double d100 => sArrow * Textheight;
+        public static double ArrowLength => ArrowScale * Textheight;
         Random rand = new Random();
         readonly double viewSize;
         Circle c1 = new Circle(), c2 = new Circle(), c3 = new Circle();
@@ -56,9 +56,9 @@ namespace JALDALIX
             if (HasLic && !string.IsNullOrEmpty(DVBJigs.TENDIAVAT)) AdTxt.TextString = DVBJigs.TENDIAVAT;
             AdTxt.SetDatabaseDefaults();
             AdTxt.AdjustAlignment(HostApplicationServices.WorkingDatabase);
-            // The arrow is built along local +Y with length d100. The transform below maps local X
+            // The arrow is built along local +Y with length ArrowLength. The transform below maps local X
             // to v2 and local Y to v1 at basePt.
-            Arrow = DVBJigs.CreateArrow(new Point3d(0, d100, 0), Point3d.Origin, 0.1 * d100, 0.03 * d100);
+            Arrow = DVBJigs.CreateArrow(new Point3d(0, ArrowLength, 0), Point3d.Origin, 0.1 * ArrowLength, 0.03 * ArrowLength);
         }
 
         protected override bool WorldDraw(WorldDraw draw)
@@ -67,11 +67,10 @@ namespace JALDALIX
             if (geo != null)
             {
                 geo.Draw(BoundEnt);
-                double width = viewSize;
                 // With no centreline, only the bound is drawn and no chainage is shown.
                 if (StationExts.Align == null) return true;   // chưa có tim: cứ kéo, không vẽ lý trình giả
                 basePoint = StationExts.Foot(dragPoint);         // chân vuông góc thật lên nét tim
-                c3.Center = basePoint; c3.Radius = width * 0.01;
+                c3.Center = basePoint; c3.Radius = viewSize * 0.01;
                 geo.Draw(c3);
                 Point3d basePt = basePoint, dragPt = dragPoint;
                 if (Calculate(basePoint, dragPoint, ref basePt, ref dragPt))
@@ -100,13 +99,13 @@ namespace JALDALIX
                             Txt.AdjustAlignment(HostApplicationServices.WorkingDatabase);
                             // Labels sit one text height either side of the arrow's midpoint: Txt
                             // above, AdTxt below.
-                            Txt.AlignmentPoint = DrawExts.MidPointTo(dragPt, basePt, 0.5).PolarUp(dragPt.GetAngleTo(basePt) + Math.PI / 2, Txt.Height * 1);
+                            Txt.AlignmentPoint = DrawExts.MidPointTo(dragPt, basePt, 0.5).PolarUp(dragPt.GetAngleTo(basePt) + Math.PI / 2, Txt.Height);
                             geo.Draw(Txt);
                         }
                         AdTxt.Rotation = dragPt.GetAngleTo(basePt);
                         DrawExts.ToNorth(AdTxt);
                         AdTxt.AdjustAlignment(HostApplicationServices.WorkingDatabase);
-                        AdTxt.AlignmentPoint = DrawExts.MidPointTo(dragPt, basePt, 0.5).PolarDown(dragPt.GetAngleTo(basePt) + Math.PI / 2, AdTxt.Height * 1);
+                        AdTxt.AlignmentPoint = DrawExts.MidPointTo(dragPt, basePt, 0.5).PolarDown(dragPt.GetAngleTo(basePt) + Math.PI / 2, AdTxt.Height);
                         geo.Draw(AdTxt);
                     }
                 }
@@ -127,15 +126,15 @@ namespace JALDALIX
         {
             bspt = basePoint; drpt = dragPoint;
             var dis = Curves.Dist2d(drpt, bspt);
-            // DistDRPT changes only when the cursor is at least 0.001·d100 from the foot.
-            if (dis > 0.001 * d100) DistDRPT = drpt;
+            // DistDRPT changes only when the cursor is at least 0.001·ArrowLength from the foot.
+            if (dis > 0.001 * ArrowLength) DistDRPT = drpt;
             var aln = StationExts.Align;
             if (aln == null) return false;
             var pStart = CadPath.P3(aln.Path.Start, bspt.Z);
             var pEnd = CadPath.P3(aln.Path.End, bspt.Z);
             // On the centreline, or at its ends, the direction from foot to cursor is undefined or
             // unreliable, so the normal from the tangent is used instead.
-            if (dis < 0.001 || Curves.Dist2d(bspt, pStart) < 0.001 * d100 || Curves.Dist2d(bspt, pEnd) < 0.001 * d100)
+            if (dis < 0.001 || Curves.Dist2d(bspt, pStart) < 0.001 * ArrowLength || Curves.Dist2d(bspt, pEnd) < 0.001 * ArrowLength)
             {
                 try
                 {
@@ -155,9 +154,9 @@ namespace JALDALIX
             // An Offset between 1 and 1000 fixes the tip distance. Any other value keeps the
             // cursor distance.
             if (Offset > 1 && Offset < 1000) drpt = bspt + bspt.GetVectorTo(drpt).GetNormal() * Offset;
-            // Moves bspt d100 past the tip, away from the centreline. The arrow then spans bspt to
+            // Moves bspt ArrowLength past the tip, away from the centreline. The arrow then spans bspt to
             // drpt.
-            bspt = drpt + bspt.GetVectorTo(drpt).GetNormal() * d100;   // chân mũi tên
+            bspt = drpt + bspt.GetVectorTo(drpt).GetNormal() * ArrowLength;   // chân mũi tên
             return true;
         }
     }

@@ -59,7 +59,7 @@ namespace JALDALIX
                         return PromptStatus.Cancel;
 
                     // Arrow length is never below 1.
-                    DVA2ndJig.sArrow = Math.Max(1d, Regs.Get("MIVELIA\\Road\\JALDALIX", "Arrow", 10d, RegTFType.YesNo));
+                    DVA2ndJig.ArrowScale = Math.Max(1d, Regs.Get("MIVELIA\\Road\\JALDALIX", "Arrow", 10d, RegTFType.YesNo));
                     jpt2 = new DVA2ndJig(bound, jpo);
                 }
                 else if (res2.StringResult.Equals("Offset"))
@@ -101,7 +101,7 @@ namespace JALDALIX
                 }
                 else if (res2.StringResult.Equals("TH"))
                 {
-                    CountExts.Tong_hop_Vuot_duong_Ngang(ed);
+                    CountExts.Tong_hop_Ly_trinh(ed);
                     // This returns Keyword status, so the caller can read kw as "TH".
                     return res2.Status;
                 }
@@ -165,14 +165,14 @@ namespace JALDALIX
 
             if (JaldalixSettings.Current.ArrowLeader)
             {
-                var polyline2 = new Leader();
-                polyline2.AppendVertex(p1);
-                polyline2.AppendVertex(p2);
+                var leader = new Leader();
+                leader.AppendVertex(p1);
+                leader.AppendVertex(p2);
                 // Head size is one eighth of the leader length, for example 5 for a 40-unit
                 // leader.
-                polyline2.Dimasz = 0.125 * (polyline2.StartPoint.DistanceTo(polyline2.EndPoint));
-                polyline2.SetArrow("_CLOSED");
-                return polyline2;
+                leader.Dimasz = 0.125 * (leader.StartPoint.DistanceTo(leader.EndPoint));
+                leader.SetArrow("_CLOSED");
+                return leader;
             }
 
             if (p1.Dist2d(p2) < d)

@@ -203,7 +203,7 @@ namespace JALDALIX
 
                     //Draw Hatch
                     Hatch newHatch = null;
-                    double aa1 = 0;
+                    double area = 0;
                     Point3d pt1 = f1cv.MidPoint().MidPointTo(cvmid.MidPoint());
 
                     try
@@ -211,20 +211,20 @@ namespace JALDALIX
                         // Lines and arcs are joined within 0.00001, and the largest-area result
                         // becomes the boundary. Any failure here, including no joined curve, ends
                         // in the catch, which draws the pieces unjoined and leaves newHatch null.
-                        Curve sumb = todbs.Explode().ToCollection().TryCombine(false, 0.00001).OfType<Curve>().OrderBy(x => -x.Area).FirstOrDefault();
+                        Curve boundary = todbs.Explode().ToCollection().TryCombine(false, 0.00001).OfType<Curve>().OrderBy(x => -x.Area).FirstOrDefault();
                         // Closing it makes Area and the hatch loop treat it as an enclosed region.
-                        if (sumb is Polyline spl) { spl.Closed = true; }
+                        if (boundary is Polyline spl) { spl.Closed = true; }
 
-                        aa1 = sumb.Area;
+                        area = boundary.Area;
                         // Only a region larger than 1 square unit gets its label at the
                         // bounding-box centre; smaller ones get no label at all.
-                        if (aa1 > 1)
+                        if (area > 1)
                         {
-                            if (sumb.Bounds.HasValue) pt1 = sumb.Bounds.Value.MinPoint.MidPointTo(sumb.Bounds.Value.MaxPoint);
+                            if (boundary.Bounds.HasValue) pt1 = boundary.Bounds.Value.MinPoint.MidPointTo(boundary.Bounds.Value.MaxPoint);
                         }
 
-                        sumb.SetLayer("MIVELIA.JALDALIX.LINE");
-                        newHatch = sumb.ToDatabase().NewHatch("ANSI31", 9, ScaleHatch);
+                        boundary.SetLayer("MIVELIA.JALDALIX.LINE");
+                        newHatch = boundary.ToDatabase().NewHatch("ANSI31", 9, ScaleHatch);
                     }
                     catch (Exception ex)
                     {
@@ -271,8 +271,8 @@ namespace JALDALIX
                             Point3d ptt1 = f1cv.StartPoint; Point3d ptt2 = f1cv.EndPoint;
                             // The width dimension is offset by SIZE toward cv1's midpoint from
                             // cv1's end near p1t.
-                            Vector3d vvvv = p1t.Near(cv1.StartPoint, cv1.EndPoint).GetVectorTo(cv1.MidPoint()).GetNormal();
-                            RotatedDimension rot = new RotatedDimension(ptt1.Angle2d(ptt2), ptt1, ptt2, ptt1 + vvvv * SIZE, "", ObjectId.Null);
+                            Vector3d dimDir = p1t.Near(cv1.StartPoint, cv1.EndPoint).GetVectorTo(cv1.MidPoint()).GetNormal();
+                            RotatedDimension rot = new RotatedDimension(ptt1.Angle2d(ptt2), ptt1, ptt2, ptt1 + dimDir * SIZE, "", ObjectId.Null);
                             rot.SetLayer("MIVELIA.JALDALIX.DIM");
                             rot.ToDatabase();
                         }
@@ -280,27 +280,27 @@ namespace JALDALIX
                         {
                             Point3d p1t1 = p1t.Near(cv1X.StartPoint, cv1X.EndPoint);
                             Point3d p2t1 = cv2X.GetClosestPointTo(p1t1, true);
-                            Vector3d vvv = p1t1.GetVectorTo(cv1X.MidPoint()).GetNormal();
+                            Vector3d dimDir = p1t1.GetVectorTo(cv1X.MidPoint()).GetNormal();
 
                             if (!p2t1.Inside(cv2X.StartPoint, cv2X.EndPoint, 1))
                             {
                                 p1t1 = p2t.Near(cv2X.StartPoint, cv2X.EndPoint);
                                 p2t1 = cv1X.GetClosestPointTo(p1t1, true);
-                                vvv = p1t1.GetVectorTo(cv2X.MidPoint()).GetNormal();
+                                dimDir = p1t1.GetVectorTo(cv2X.MidPoint()).GetNormal();
                             }
 
-                            RotatedDimension rot = new RotatedDimension(p1t1.Angle2d(p2t1), p1t1, p2t1, p1t1 + vvv * SIZE, "", ObjectId.Null);
+                            RotatedDimension rot = new RotatedDimension(p1t1.Angle2d(p2t1), p1t1, p2t1, p1t1 + dimDir * SIZE, "", ObjectId.Null);
                             rot.SetLayer("MIVELIA.JALDALIX.DIM");
                             rot.ToDatabase();
                         }
 
-                        if (aa1 > 1)
+                        if (area > 1)
                         {
                             DBText text = new DBText();
                             text.SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
                             // Characters outside the 0.00 placeholders are literal, so an area of
                             // 12.3 shows as "S=12.30m2".
-                            text.TextString = aa1.ToString("S=0.00m2");
+                            text.TextString = area.ToString("S=0.00m2");
                             text.Height = SIZE;
                             text.SetLayer("MIVELIA.JALDALIX.TEXT");
                             text.VerticalMode = TextVerticalMode.TextVerticalMid;
@@ -477,8 +477,7 @@ namespace JALDALIX
             var p1t = c1.FirstIntersects(cv0, Intersect.ExtendThis); var p2t = c2.FirstIntersects(cv0, Intersect.ExtendThis);
             if (p1t != null && p2t != null)
             {
-                Point3d pt1t = p1t.Value; Point3d pt2t = p2t.Value;
-                cvs = cv0.BreakByTwoPoints(pt1t, pt2t);
+                cvs = cv0.BreakByTwoPoints(p1t.Value, p2t.Value);
             }
             return cvs;
         }
@@ -521,14 +520,14 @@ namespace JALDALIX
                 var btr = (BlockTableRecord)tr2.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 foreach (T v in dbs)
                 {
-                    DBObject vt = !(v is Entity ent) ? null : ent;
+                    Entity vt = v as Entity;
                     try
                     {
                         // Skips non-entities and objects that already have an ObjectId, so passing
                         // a list twice appends nothing twice. Per-item failures are ignored.
                         if (vt == null || vt.ObjectId != ObjectId.Null) continue;
 
-                        ids.Add(btr.AppendEntity(vt as Entity));
+                        ids.Add(btr.AppendEntity(vt));
                         
                         tr2.AddNewlyCreatedDBObject(vt, true);
                     }

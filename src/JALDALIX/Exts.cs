@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.ApplicationServices;
-using ag = Autodesk.AutoCAD.EditorInput;
 using lorlaVik;
 
 namespace JALDALIX
@@ -27,16 +26,14 @@ namespace JALDALIX
             {
                 return text;
             }
-            var t0 = text.Reverse();
             // Scans from the end: this takes the trailing non-digits, still reversed.
-            string t1 = new string(t0.TakeWhile(n => !char.IsNumber(n)).ToArray());
-            var t3 = text.Reverse().Skip(t1.Length);
+            string suffix = new string(text.Reverse().TakeWhile(n => !char.IsNumber(n)).ToArray());
+            var beforeSuffix = text.Reverse().Skip(suffix.Length);
             // The digits just before that suffix, also reversed; digits further left are dropped.
-            var t33 = t3.TakeWhile(n => char.IsNumber(n));
-            string t3a = new string(t33.ToArray());
+            string digits = new string(beforeSuffix.TakeWhile(n => char.IsNumber(n)).ToArray());
             StringBuilder str = new StringBuilder();
-            str.Append(t1);
-            str.Append(t3a);
+            str.Append(suffix);
+            str.Append(digits);
             // Both parts were collected back to front, so one final reverse restores reading
             // order.
             return new string(str.ToString().Reverse().ToArray());
@@ -88,17 +85,17 @@ namespace JALDALIX
             // A new Plane() is the world XY plane, so the Z component is ignored.
             return pt1.GetVectorTo(pt2).Convert2d(new Plane()).Angle;
         }
-        public static void SetLayer(this Entity ent, string la)
+        public static void SetLayer(this Entity ent, string layer)
         {
             // A database-resident entity gets the layer in its own database. A new entity gets it
             // in the working database. A missing layer is created with AddLayer's defaults.
-            ObjectId la1 = ent.ObjectId != ObjectId.Null ? AddLayer(ent.Database, la, true, 0, "CONTINUOUS") : AddLayer(HostApplicationServices.WorkingDatabase, la, true, 0, "CONTINUOUS");
+            ObjectId layerId = ent.ObjectId != ObjectId.Null ? AddLayer(ent.Database, layer, true, 0, "CONTINUOUS") : AddLayer(HostApplicationServices.WorkingDatabase, layer, true, 0, "CONTINUOUS");
             // Any failure while assigning is swallowed, and the entity keeps its current layer.
             try
             {
-                if (ent != null && la1 != ObjectId.Null)
+                if (ent != null && layerId != ObjectId.Null)
                 {
-                    ent.LayerId = la1;
+                    ent.LayerId = layerId;
                 }
             }
             catch (System.Exception)
@@ -263,26 +260,26 @@ namespace JALDALIX
             {
                 return cv.Clone() as Curve;
             }
-            double arcd = cv.Area;
-            DBObjectCollection db = cv.GetOffsetCurves(offset);
+            double area = cv.Area;
+            DBObjectCollection offsets = cv.GetOffsetCurves(offset);
             Curve cv1 = null;
             // Only the first resulting curve is used. If the requested side yields nothing, the
             // opposite sign is tried.
-            if (db.Count > 0)
+            if (offsets.Count > 0)
             {
-                cv1 = db[0] as Curve;
+                cv1 = offsets[0] as Curve;
             }
             else
             {
-                db = cv.GetOffsetCurves(-offset);
-                if (db.Count > 0)
+                offsets = cv.GetOffsetCurves(-offset);
+                if (offsets.Count > 0)
                 {
-                    cv1 = db[0] as Curve;
+                    cv1 = offsets[0] as Curve;
                 }
             }
 
             // Curves with essentially zero area skip the side check and keep whatever was found.
-            if (cv1 != null && arcd > 0.0000000001)
+            if (cv1 != null && area > 0.0000000001)
             {
                 if (offset < 0)
                 {
@@ -290,13 +287,13 @@ namespace JALDALIX
                     // GetOffsetCurves picks its side from the curve's direction, so a larger area
                     // means it went outward. Retry with the opposite sign. If that gives nothing,
                     // the first result is kept.
-                    if (cv1.Area > arcd)
+                    if (cv1.Area > area)
                     {
-                        db = cv.GetOffsetCurves(-offset);
-                        if (db.Count > 0)
+                        offsets = cv.GetOffsetCurves(-offset);
+                        if (offsets.Count > 0)
                         {
                             cv1.Dispose();
-                            cv1 = db[0] as Curve;
+                            cv1 = offsets[0] as Curve;
                             return cv1;
                         }
                     }
@@ -307,13 +304,13 @@ namespace JALDALIX
                 }
                 else
                 {
-                    if (cv1.Area < arcd)
+                    if (cv1.Area < area)
                     {
-                        db = cv.GetOffsetCurves(-offset);
-                        if (db.Count > 0)
+                        offsets = cv.GetOffsetCurves(-offset);
+                        if (offsets.Count > 0)
                         {
                             cv1.Dispose();
-                            cv1 = db[0] as Curve;
+                            cv1 = offsets[0] as Curve;
                             return cv1;
                         }
                     }
@@ -347,7 +344,7 @@ namespace JALDALIX
         public static PromptStatus GetInt(string path, string kname, string prompt = "", int value = 0
           , bool AllowNone = true, bool AllowZero = true, bool AllowNegative = true, int min = 0, int max = 0)
         {
-            Editor ed = EDs1.Editor;
+            Editor ed = JaldalixEDs.Editor;
             PromptIntegerOptions pio = new PromptIntegerOptions(prompt != "" ? prompt : ("\nEnter new value for " + kname.ToUpper()));
             // Limits are applied only when min and max differ. The default 0,0 means no range
             // check.
@@ -365,7 +362,7 @@ namespace JALDALIX
             PromptIntegerResult pdr = ed.GetInteger(pio);
             // Only an OK result is written back. Cancel or None leaves the remembered value
             // unchanged.
-            if (pdr.Status == ag.PromptStatus.OK)
+            if (pdr.Status == PromptStatus.OK)
             {
                 Regs.Set<int>(path, kname, pdr.Value);
 
@@ -374,7 +371,7 @@ namespace JALDALIX
         }
         public static PromptStatus Kword(string path, string kname, string kwords, string value, string prompt = "")
         {
-            Editor ed = EDs1.Editor;
+            Editor ed = JaldalixEDs.Editor;
             PromptKeywordOptions pks1 = new PromptKeywordOptions(prompt != "" ? prompt : ("\nSelect option for " + kname.ToUpper()));
             AddKword(kwords, pks1.Keywords);
             // Keywords.Default must name one of the keywords, so a remembered value outside the
@@ -386,7 +383,7 @@ namespace JALDALIX
 
             pks1.Keywords.Default = Regs.Get<string>(path, kname, value);
             PromptResult dr2 = ed.GetKeywords(pks1);
-            if (dr2.Status == ag.PromptStatus.OK)
+            if (dr2.Status == PromptStatus.OK)
             {
                 Regs.Set<string>(path, kname, dr2.StringResult);
             }
@@ -394,13 +391,13 @@ namespace JALDALIX
         }
         public static PromptStatus GetString(string path, string kname, string prompt = "", string value = "", bool AllowSpaces = true)
         {
-            Editor ed = EDs1.Editor;
+            Editor ed = JaldalixEDs.Editor;
             PromptStringOptions psjo = new PromptStringOptions(prompt != "" ? prompt : ("\nEnter new string for " + kname.ToUpper()));
             psjo.DefaultValue = Regs.Get<string>(path, kname, value);
             psjo.AllowSpaces = AllowSpaces;
             psjo.UseDefaultValue = true;
             PromptResult dr2 = ed.GetString(psjo);
-            if (dr2.Status == ag.PromptStatus.OK)
+            if (dr2.Status == PromptStatus.OK)
             {
                 Regs.Set<string>(path, kname, dr2.StringResult);
             }
@@ -425,7 +422,7 @@ namespace JALDALIX
             psjo.AllowZero = AllowZero;
             psjo.UseDefaultValue = true;
             PromptDoubleResult dr2 = ed.GetDistance(psjo);
-            if (dr2.Status == ag.PromptStatus.OK)
+            if (dr2.Status == PromptStatus.OK)
             {
                 Regs.Set<double>(path, kname, dr2.Value);
             }
@@ -454,8 +451,8 @@ namespace JALDALIX
             {
                 return null;
             }
-            Point3d ed1 = pr.Value.ToWCS();
-            return new Line(st, ed1);
+            Point3d end = pr.Value.ToWCS();
+            return new Line(st, end);
         }
         /// <summary>
         /// Like GetLine, but kws are space-separated keywords with the first one as the default.
@@ -491,8 +488,8 @@ namespace JALDALIX
                 kw = pr.StringResult;
                 return null;
             }
-            Point3d ed1 = pr.Value.ToWCS();
-            return new Line(st, ed1);
+            Point3d end = pr.Value.ToWCS();
+            return new Line(st, end);
         }
         /// <summary>
         /// The clones are not database-resident, and the caller must add or dispose them. All ids
@@ -501,7 +498,7 @@ namespace JALDALIX
         public static List<T> Clone<T>(this List<ObjectId> ids, Func<T, bool> predicate = null) where T : DBObject
         {
             if (ids.Count == 0) return new List<T>();
-            List<T> objects = new List<T>();
+            List<T> objects;
             using (Transaction tr = ids[0].Database.TransactionManager.StartTransaction())
             {
                 objects = ids.Clone(tr, predicate);
@@ -530,9 +527,9 @@ namespace JALDALIX
             List<T> objects = new List<T>();
             foreach (ObjectId item in ids)
             {
-                if (tr.GetObject(item, OpenMode.ForRead) is T ed)
+                if (tr.GetObject(item, OpenMode.ForRead) is T obj)
                 {
-                    objects.Add(ed.Clone() as T);
+                    objects.Add(obj.Clone() as T);
                 }
             }
 
@@ -625,14 +622,14 @@ namespace JALDALIX
     /// should therefore be built relative to the origin. Every item must be an Entity, or the
     /// foreach cast throws.
     /// </summary>
-    public class InsertTalbeJig : DrawJig
+    public class InsertTableJig : DrawJig
     {
         public Point3d DragPoint;
         JigPromptPointOptions moptions;
         public Table JigTable;
         public DBObjectCollection jigdbs;
         System.Random rand = new System.Random();
-        public InsertTalbeJig(JigPromptPointOptions options, DBObjectCollection dbs)
+        public InsertTableJig(JigPromptPointOptions options, DBObjectCollection dbs)
         {
             moptions = options;
             jigdbs = dbs;

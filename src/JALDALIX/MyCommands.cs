@@ -80,7 +80,7 @@ namespace JALDALIX
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var btr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-                var arr = DVBJigs.CreateArrow(d, b, 0.1 * DVA2ndJig.d100, 0.03 * DVA2ndJig.d100);
+                var arr = DVBJigs.CreateArrow(d, b, 0.1 * DVA2ndJig.ArrowLength, 0.03 * DVA2ndJig.ArrowLength);
                 var arrId = arr != null ? arr.ToDatabase(tr, btr) : ObjectId.Null;
                 var txt = Label(db, label, d, b, o, 7, true);
                 Xdatas.AddXdata(txt, Defs.TxtLayer, p, label, sta, Curves.Dist2d(foot, p), 0.0, 0.0, 0.0, DVBJigs.TENDIAVAT, arrId);
@@ -185,7 +185,7 @@ namespace JALDALIX
             Ed.WriteMessage($"\nĐã cập nhật {texts} chữ lý trình, {auto} cọc tự động, {file} cọc nhập, {qc} đối tượng ATGT.");
         }
 
-        static SelectionFilter TextFilter() => new SelectionFilter(new[] { new TypedValue(0, "TEXT"), new TypedValue(-3), new TypedValue(1001, Defs.TxtLayer) });
+        static SelectionFilter TextFilter() => new SelectionFilter(new[] { new TypedValue(0, "TEXT"), new TypedValue((int)DxfCode.XDataStart), new TypedValue((int)DxfCode.ExtendedDataRegAppName, Defs.TxtLayer) });
 
         [CommandMethod("LTTXLSX")]
         public void cmd_LTTXLSX()
@@ -443,6 +443,6 @@ namespace JALDALIX
         }
 
         [CommandMethod("LTTTH")]
-        public void cmd_LTTTH() { Ed.Tong_hop_Vuot_duong_Ngang(); }
+        public void cmd_LTTTH() { Ed.Tong_hop_Ly_trinh(); }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
-using Acap = Autodesk.AutoCAD.ApplicationServices.Application;
 using MIVELIA.CadHost;
 using MIVELIA.Updater;
 
@@ -16,11 +15,11 @@ namespace JALDALIX
         /// </summary>
         void IExtensionApplication.Initialize()
         {
-            // TEAM.DEPS: nạp nhanh các file phụ thuộc cùng plugin trước khi dùng
+            // Nạp nhanh các file phụ thuộc cùng plugin trước khi dùng
             try { CadHost.EnsureDependencies(typeof(MyPlugin).Assembly); } catch (System.Exception) { }
             try { AddRibbon(); } catch (System.Exception) { }
             try { MiveliaUpdater.Start("JALDALIX", null, typeof(MyPlugin).Assembly); } catch { }
-            // TEAM.LICENSE.HOOK: nạp module license sau khi host đã sẵn sàng
+            // Nạp module license sau khi host đã sẵn sàng
             try { MIVELIA.License.Client.ManagedWrapper.MiveliaLicenseProxy.Initialize("JALDALIX", null); } catch (System.Exception) { }
         }
         private static void AddRibbon()

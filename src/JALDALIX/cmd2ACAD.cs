@@ -33,11 +33,9 @@ namespace JALDALIX
             {
                 if (kw == "Textheight")
                 {
-                    var data = Exts.Distance(path, "Textheight", "");
-
                     // Only a non-OK status from Distance ends the command; on OK the prompt
                     // repeats.
-                    if ((int)data != (int)PromptStatus.OK)
+                    if (Exts.Distance(path, "Textheight", "") != PromptStatus.OK)
                     {
                         return PromptStatus.Error;
                     }
@@ -88,8 +86,8 @@ namespace JALDALIX
             DoubleCollection colX = new DoubleCollection();
             DoubleCollection rowY = new DoubleCollection();
 
-            double txtRowHeigth = 3 * th;
-            double txtColWidth = 2.5 * th; ;
+            double txtRowHeight = 3 * th;
+            double txtColWidth = 2.5 * th;
             for (int k = 0; k < countCol1; k++)
             {
                 colX.Add(txtColWidth);
@@ -100,12 +98,12 @@ namespace JALDALIX
 
             for (int k = 0; k < countRow; k++)
             {
-                rowY.Add(txtRowHeigth);
+                rowY.Add(txtRowHeight);
             }
 
             for (int k = 0; k < countRow; k++)
             {
-                rowH.Add(txtRowHeigth);
+                rowH.Add(txtRowHeight);
             }
 
             // rowH becomes running totals with a leading 0, so rowH[r] is the top of row r and
@@ -189,16 +187,14 @@ namespace JALDALIX
             }
             colW.Insert(0, 0);
 
-            double remW = 0;
-
-            remW = 0;
+            double extraH = 0;
 
             //Add to DBcollections
             for (int r = 0; r < countRow; r++)
             {
                 // Row lines sit at the cumulative base height plus the extra height of all earlier
                 // rows, so rows with stacked text push the rest of the table down.
-                Line ln = new Line(new Point3d(pt.X, pt.Y - rowH[r] - remW, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[r] - remW, 0));
+                Line ln = new Line(new Point3d(pt.X, pt.Y - rowH[r] - extraH, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[r] - extraH, 0));
                 ln.SetLayer("MIVELIA.JALDALIX.LINE");
                 ln.ColorIndex = 256;
                 dbs.Add(ln);
@@ -237,17 +233,17 @@ namespace JALDALIX
                 {
                     // The last row's stacked lines add to the table height, as maxExH below does.
                     double lastH = Enumerable.Range(0, countCol1).Max(c => ((dbtxts[r, c]?.Count ?? 1) - 1) * 2 * th);
-                    ln = new Line(new Point3d(pt.X + colW[countCol1], pt.Y, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - remW - lastH, 0));
+                    ln = new Line(new Point3d(pt.X + colW[countCol1], pt.Y, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - extraH - lastH, 0));
                     ln.SetLayer("MIVELIA.JALDALIX.LINE");
                     ln.ColorIndex = 256;
                     dbs.Add(ln);
-                    ln = new Line(new Point3d(pt.X, pt.Y - rowH[countRow] - remW - lastH, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - remW - lastH, 0));
+                    ln = new Line(new Point3d(pt.X, pt.Y - rowH[countRow] - extraH - lastH, 0), new Point3d(pt.X + colW[countCol1], pt.Y - rowH[countRow] - extraH - lastH, 0));
                     ln.SetLayer("MIVELIA.JALDALIX.LINE");
                     ln.ColorIndex = 256;
                     dbs.Add(ln);
                     for (int c = 0; c < countCol1; c++)
                     {
-                        ln = new Line(new Point3d(pt.X + colW[c], pt.Y, 0), new Point3d(pt.X + colW[c], pt.Y - rowH[countRow] - remW - lastH, 0));
+                        ln = new Line(new Point3d(pt.X + colW[c], pt.Y, 0), new Point3d(pt.X + colW[c], pt.Y - rowH[countRow] - extraH - lastH, 0));
                         ln.SetLayer("MIVELIA.JALDALIX.LINE");
                         ln.ColorIndex = 256;
                         dbs.Add(ln);
@@ -259,10 +255,10 @@ namespace JALDALIX
                 {
                     if (dbtxts[r, c] != null)
                     {
-                        var db = dbtxts[r, c];
-                        maxExH1 = Math.Max(db.Count, maxExH1);
-                        double maxExW = db.Max(x => ExtendWidth(x));
-                        double maxExHh = db.Max(x => ExtendHeight(x));
+                        var cellTexts = dbtxts[r, c];
+                        maxExH1 = Math.Max(cellTexts.Count, maxExH1);
+                        double maxExW = cellTexts.Max(x => ExtendWidth(x));
+                        double maxExHh = cellTexts.Max(x => ExtendHeight(x));
                         TextVerticalMode tv = TextVerticalMode.TextVerticalMid;
                         TextHorizontalMode thm = TextHorizontalMode.TextLeft;
                         Point3d p0txt = pt;
@@ -272,48 +268,48 @@ namespace JALDALIX
                         // and anything else left-aligned, both inset by th.
                         if ((r == 0 && header != "")
                             || (c == 0 && (stt || dbtxts[0, c][0].TextString.ToUpper() == "STT" || dbtxts[0, c][0].TextString.ToUpper() == "ORDER"))
-                            || ((r == 0 || r == 1) && db.Count > 1))
+                            || ((r == 0 || r == 1) && cellTexts.Count > 1))
                         {
                             thm = TextHorizontalMode.TextCenter;
-                            p1Algh = new Point3d(pt.X + colW[c] + 0.5 * colX[c], pt.Y - rowH[r] - remW - 0.5 * rowY[r], 0);
+                            p1Algh = new Point3d(pt.X + colW[c] + 0.5 * colX[c], pt.Y - rowH[r] - extraH - 0.5 * rowY[r], 0);
                             p0txt = new Point3d(p1Algh.X - 0.5 * maxExW, p1Algh.Y - 0.5 * maxExHh, 0);
                         }
                         else
                         {
                             // double.TryParse follows the current culture, so what counts as
                             // numeric depends on its decimal and group separators.
-                            if (db.Count == 1 && double.TryParse(db[0].TextString, out double rs))
+                            if (cellTexts.Count == 1 && double.TryParse(cellTexts[0].TextString, out double rs))
                             {
                                 thm = TextHorizontalMode.TextRight;
-                                p1Algh = new Point3d(pt.X + colW[c] + colX[c] - th, pt.Y - rowH[r] - remW - 0.5 * rowY[r], 0);
+                                p1Algh = new Point3d(pt.X + colW[c] + colX[c] - th, pt.Y - rowH[r] - extraH - 0.5 * rowY[r], 0);
                                 p0txt = new Point3d(p1Algh.X - maxExW, p1Algh.Y - 0.5 * maxExHh, 0);
                             }
                             else
                             {
                                 thm = TextHorizontalMode.TextLeft;
-                                p1Algh = new Point3d(pt.X + colW[c] + th, pt.Y - rowH[r] - remW - 0.5 * rowY[r], 0);
+                                p1Algh = new Point3d(pt.X + colW[c] + th, pt.Y - rowH[r] - extraH - 0.5 * rowY[r], 0);
                                 p0txt = new Point3d(p1Algh.X, p1Algh.Y - 0.5 * maxExHh, 0);
 
                             }
                         }
-                        foreach (var d in db)
+                        foreach (var d in cellTexts)
                         {
                             d.VerticalMode = tv;
                             d.HorizontalMode = thm;
                             d.Position = p0txt;
                             // Each stacked piece of a cell is anchored 2 × text height below the
                             // previous one, measured from the shared alignment point of the cell.
-                            d.AlignmentPoint = new Point3d(p1Algh.X, p1Algh.Y - 2 * db.IndexOf(d) * d.Height, 0); ;
+                            d.AlignmentPoint = new Point3d(p1Algh.X, p1Algh.Y - 2 * cellTexts.IndexOf(d) * d.Height, 0);
                         }
                         // Extra height of this row is (lines − 1) × 2 × th; with th = 2 and a
                         // three-line cell that is 8, which shifts every later row down through
-                        // remW.
-                        maxExH = Math.Max(maxExH, (db.Count - 1) * 2 * th);
+                        // extraH.
+                        maxExH = Math.Max(maxExH, (cellTexts.Count - 1) * 2 * th);
                         dbs.Add(dbtxts[r, c]);
                     }
 
                 }
-                remW += maxExH;
+                extraH += maxExH;
             }
 
             // The promotional text is placed at the lower-left corner of the extents of the table
@@ -431,7 +427,7 @@ namespace JALDALIX
             // at the picked point, so a new text height is also applied then.
             DBObjectCollection dbjs = cmd2ACAD.CreateTable(new Point3d(0, 0, 0), contents, header, title, KeyPath, stt);
 
-            InsertTalbeJig jig = new InsertTalbeJig(ToJPPO(ppo), dbjs);
+            InsertTableJig jig = new InsertTableJig(ToJPPO(ppo), dbjs);
 
             PromptResult pr = ed.Drag(jig);
             PromptStatus ps = pr.Status;

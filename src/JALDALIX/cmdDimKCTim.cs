@@ -84,10 +84,9 @@ namespace JALDALIX
                             ObjectId.Null);
                         dim.SetLayer("MIVELIA.JALDALIX.DIM");
 
-                        var params2 = new List<object> { t, b };
                         // The xdata keeps the foot and the point as found, before any edge
                         // adjustment below.
-                        Xdatas.AddXdata(dim, "MIVELIA.JALDALIX.DIM", params2.ToArray());
+                        Xdatas.AddXdata(dim, "MIVELIA.JALDALIX.DIM", t, b);
                         // On an edge, the first extension line starts at the target point and the
                         // dimension line sits halfway between foot and target.
                         if (res.OnEdge)
@@ -106,8 +105,8 @@ namespace JALDALIX
                         // with the old values, so only the arrow and label use the new ones.
                         if (DVA2ndJig.Calculate(t, p, ref t, ref b))
                         {
-                            // Arrow sizes scale with d100: for d100 = 100, length 10 and width 3.
-                            var arr = DVBJigs.CreateArrow(b, t, 0.1 * DVA2ndJig.d100, 0.03 * DVA2ndJig.d100);
+                            // Arrow sizes scale with ArrowLength: for ArrowLength = 100, length 10 and width 3.
+                            var arr = DVBJigs.CreateArrow(b, t, 0.1 * DVA2ndJig.ArrowLength, 0.03 * DVA2ndJig.ArrowLength);
                             if (arr != null)
                                 arr.ToDatabase(tr, btr);
 
@@ -129,11 +128,10 @@ namespace JALDALIX
                             // The label sits one text height to the left of the b-to-t direction,
                             // measured from the midpoint. With height 2.5 it is 2.5 units off the
                             // line.
-                            txt.AlignmentPoint = b.MidPointTo(t, 0.5).PolarUp(b.GetAngleTo(t) + Math.PI / 2.0, txt.Height * 1);
+                            txt.AlignmentPoint = b.MidPointTo(t, 0.5).PolarUp(b.GetAngleTo(t) + Math.PI / 2.0, txt.Height);
                             // The dimension was added to the database above, so its ObjectId is
                             // valid here. Keep this order.
-                            var params1 = new List<object> { p, label, sta, dim.Measurement, 0.0, 0.0, 0.0, "", dim.ObjectId };
-                            Xdatas.AddXdata(txt, "MIVELIA.JALDALIX.TEXT", params1.ToArray());
+                            Xdatas.AddXdata(txt, "MIVELIA.JALDALIX.TEXT", p, label, sta, dim.Measurement, 0.0, 0.0, 0.0, "", dim.ObjectId);
                             txt.ToDatabase(tr, btr);
                         }
                     }

@@ -88,7 +88,7 @@ namespace JALDALIX.Tests
                 DVA2ndJig.Offset = 0;
                 Assert.True(DVA2ndJig.Calculate(new Point3d(200, 0, 0), new Point3d(200, -8, 0), ref b, ref d));
                 Assert.Equal(new Point3d(200, -8, 0), d);
-                Assert.Equal(new Point3d(200, -18, 0), b);   // tail d100 = 10 beyond the tip
+                Assert.Equal(new Point3d(200, -18, 0), b);   // tail ArrowLength = 10 beyond the tip
                 DVA2ndJig.Offset = 5;
                 DVA2ndJig.Calculate(new Point3d(200, 0, 0), new Point3d(200, -8, 0), ref b, ref d);
                 Assert.Equal(new Point3d(200, -5, 0), d);

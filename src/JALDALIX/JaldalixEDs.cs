@@ -11,7 +11,7 @@ namespace JALDALIX
     /// <summary>
     /// Editors
     /// </summary>
-    internal static class EDs1
+    internal static class JaldalixEDs
     {
         #region Autocad
 

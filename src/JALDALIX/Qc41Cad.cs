@@ -28,8 +28,9 @@ namespace JALDALIX
         public static List<Item> Collect(Database db)
         {
             var items = new List<Item>();
-            // Group code -3 with 1001 selects only entities that carry XDATA for this application.
-            var filter = new Autodesk.AutoCAD.EditorInput.SelectionFilter(new[] { new TypedValue(-3), new TypedValue(1001, "MIVELIA.JALDALIX") });
+            // XDataStart with the registered application name selects only entities that carry
+            // XDATA for this application.
+            var filter = new Autodesk.AutoCAD.EditorInput.SelectionFilter(new[] { new TypedValue((int)DxfCode.XDataStart), new TypedValue((int)DxfCode.ExtendedDataRegAppName, "MIVELIA.JALDALIX") });
             var psr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.SelectAll(filter);
             if (psr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return items;
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -168,31 +169,31 @@ namespace JALDALIX
         }
 
         // Biển: trụ đỡ đặt tại cọc, mặt biển vẽ bằng Qc41TypicalCad, kèm mã biển.
-        private static void DrawSign(MIVELIA.Road.Alignment al, Core.Qc41.Qc41Object o, Core.Qc41.Qc41Catalog cat, double S, double textH, System.Action<Autodesk.AutoCAD.DatabaseServices.Entity, bool> add)
+        private static void DrawSign(MIVELIA.Road.Alignment al, Core.Qc41.Qc41Object o, Core.Qc41.Qc41Catalog cat, double symbol, double textH, System.Action<Autodesk.AutoCAD.DatabaseServices.Entity, bool> add)
         {
             var def = cat.Sign(o.Code);
             // A negative Dir turns the sign to face the other travel direction.
             double th = al.DirectionAt(o.Station) + (o.Dir < 0 ? System.Math.PI : 0);
-            V2 fwd = V2.Polar(th), nM = fwd.Perp;
+            V2 fwd = V2.Polar(th);
             int side = o.Offset >= 0 ? 1 : -1;                              // mắt biển ở bên phải (hoặc trái nếu Offset âm)
             var P0 = al.PointAt(o.Station, o.Offset);                       // vết trụ trên mặt đường
             var pn = al.Path.NormalAt(o.Station - al.StartStation) * side;
             double panelW = System.Math.Max(0.2, o.Size);                   // bề rộng trụ (m)
             add(new Autodesk.AutoCAD.DatabaseServices.Line(CadPath.P3(P0 - pn * (panelW / 2)), CadPath.P3(P0 + pn * (panelW / 2))), true);   // trụ đỡ, vuông góc tim đường
             // The face centre sits half a post, half a symbol and 0.2 m out from the post. With
-            // Size 0.5 and S 3, that is 1.95 m.
-            var C = P0 + pn * (panelW / 2 + S / 2 + 0.2);                   // tâm mặt biển
+            // Size 0.5 and symbol 3, that is 1.95 m.
+            var C = P0 + pn * (panelW / 2 + symbol / 2 + 0.2);                   // tâm mặt biển
             var look = Core.Qc41.Qc41Typical.Look(cat, def);
-            var ext = Core.Qc41.Qc41Typical.PanelExtent(look, S);
-            // Scales the art so its larger extent equals S. An extent of 2 × 1.5 with S 3 gives
+            var ext = Core.Qc41.Qc41Typical.PanelExtent(look, symbol);
+            // Scales the art so its larger extent equals symbol. An extent of 2 × 1.5 with symbol 3 gives
             // 1.5.
-            double artScale = S / System.Math.Max(ext.X, ext.Y);
-            var right = -nM; var fwdv = fwd;                                    // +x mẫu = −pháp tuyến hướng đi; +y = hướng đi
-            foreach (var p in Core.Qc41.Qc41Typical.Panel(look, S * artScale, new V2(0, 0), null, "panel"))
-                Qc41TypicalCad.Emit(p, v => C + right * v.X + fwdv * v.Y, 1.0,
+            double artScale = symbol / System.Math.Max(ext.X, ext.Y);
+            var right = -fwd.Perp;                                    // +x mẫu = −pháp tuyến hướng đi; +y = hướng đi
+            foreach (var p in Core.Qc41.Qc41Typical.Panel(look, symbol * artScale, new V2(0, 0), null, "panel"))
+                Qc41TypicalCad.Emit(p, v => C + right * v.X + fwd * v.Y, 1.0,
                     System.Math.Atan2(right.Y, right.X), e => add(e, false), LayerSign);
             var lab = new Autodesk.AutoCAD.DatabaseServices.DBText { TextString = o.Code, Height = textH, HorizontalMode = Autodesk.AutoCAD.DatabaseServices.TextHorizontalMode.TextCenter, VerticalMode = Autodesk.AutoCAD.DatabaseServices.TextVerticalMode.TextVerticalMid };
-            var lnP = C + pn * (S / 2 + textH);        // mã biển đặt ngoài mặt biển
+            var lnP = C + pn * (symbol / 2 + textH);        // mã biển đặt ngoài mặt biển
             // Between about 90° and 270° the label is turned 180° to stay readable. For example,
             // 200° becomes 20°.
             double lrot = NormAng(al.DirectionAt(o.Station)); if (lrot > System.Math.PI * 0.501 && lrot < System.Math.PI * 1.501) lrot = NormAng(lrot + System.Math.PI); // đọc từ trái

@@ -94,45 +94,45 @@ namespace JALDALIX
     {
         private const string Reg = "MIVELIA\\Road\\JALDALIX";
         /// <summary>
-        /// Load and Save must use the same key names and the same Q, or a saved value is not read
+        /// Load and Save must use the same key names and the same BoolFormat, or a saved value is not read
         /// back.
         /// </summary>
-        private const lorlaVik.RegTFType Q = lorlaVik.RegTFType.YesNo;
+        private const lorlaVik.RegTFType BoolFormat = lorlaVik.RegTFType.YesNo;
 
         /// <summary>
         /// Keys not yet in the registry take the defaults given here.
         /// </summary>
         public static Qc41Options Load() => new Qc41Options
         {
-            Speed = lorlaVik.Regs.Get<double>(Reg, "Qc41Speed", 60.0, Q),
-            HalfWidth = lorlaVik.Regs.Get<double>(Reg, "Qc41HalfWidth", 3.5, Q),
-            Shoulder = lorlaVik.Regs.Get<double>(Reg, "Qc41Shoulder", 1.0, Q),
-            LanesPerDir = System.Math.Max(1, lorlaVik.Regs.Get<int>(Reg, "Qc41Lanes", 1, Q)),
-            BothDirections = lorlaVik.Regs.Get<bool>(Reg, "Qc41TwoWay", true, Q),
-            Urban = lorlaVik.Regs.Get<bool>(Reg, "Qc41Urban", false, Q),
-            CenterSolidRMax = lorlaVik.Regs.Get<double>(Reg, "Qc41SolidR", 0.0, Q),
-            DelineatorOnlyRequired = lorlaVik.Regs.Get<bool>(Reg, "Qc41DeliRequired", true, Q),
-            Road = lorlaVik.Regs.Get<string>(Reg, "Qc41Road", "ordinary", Q),
-            Mountain = lorlaVik.Regs.Get<bool>(Reg, "Qc41Mountain", false, Q),
-            EdgeLines = lorlaVik.Regs.Get<bool>(Reg, "Qc41EdgeLines", true, Q),
-            WorkSpeedLimit = lorlaVik.Regs.Get<double>(Reg, "Qc41WorkLimit", 0.0, Q),
+            Speed = lorlaVik.Regs.Get<double>(Reg, "Qc41Speed", 60.0, BoolFormat),
+            HalfWidth = lorlaVik.Regs.Get<double>(Reg, "Qc41HalfWidth", 3.5, BoolFormat),
+            Shoulder = lorlaVik.Regs.Get<double>(Reg, "Qc41Shoulder", 1.0, BoolFormat),
+            LanesPerDir = System.Math.Max(1, lorlaVik.Regs.Get<int>(Reg, "Qc41Lanes", 1, BoolFormat)),
+            BothDirections = lorlaVik.Regs.Get<bool>(Reg, "Qc41TwoWay", true, BoolFormat),
+            Urban = lorlaVik.Regs.Get<bool>(Reg, "Qc41Urban", false, BoolFormat),
+            CenterSolidRMax = lorlaVik.Regs.Get<double>(Reg, "Qc41SolidR", 0.0, BoolFormat),
+            DelineatorOnlyRequired = lorlaVik.Regs.Get<bool>(Reg, "Qc41DeliRequired", true, BoolFormat),
+            Road = lorlaVik.Regs.Get<string>(Reg, "Qc41Road", "ordinary", BoolFormat),
+            Mountain = lorlaVik.Regs.Get<bool>(Reg, "Qc41Mountain", false, BoolFormat),
+            EdgeLines = lorlaVik.Regs.Get<bool>(Reg, "Qc41EdgeLines", true, BoolFormat),
+            WorkSpeedLimit = lorlaVik.Regs.Get<double>(Reg, "Qc41WorkLimit", 0.0, BoolFormat),
         };
 
         public static void Save(Qc41Options o)
         {
-            lorlaVik.Regs.Set(Reg, "Qc41Speed", o.Speed, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41HalfWidth", o.HalfWidth, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41Shoulder", o.Shoulder, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41Lanes", o.LanesPerDir, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41TwoWay", o.BothDirections, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41Urban", o.Urban, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41SolidR", o.CenterSolidRMax, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41DeliRequired", o.DelineatorOnlyRequired, Q);
+            lorlaVik.Regs.Set(Reg, "Qc41Speed", o.Speed, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41HalfWidth", o.HalfWidth, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41Shoulder", o.Shoulder, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41Lanes", o.LanesPerDir, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41TwoWay", o.BothDirections, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41Urban", o.Urban, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41SolidR", o.CenterSolidRMax, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41DeliRequired", o.DelineatorOnlyRequired, BoolFormat);
             // A null Road is stored as the same default that Load falls back to.
-            lorlaVik.Regs.Set(Reg, "Qc41Road", o.Road ?? "ordinary", Q);
-            lorlaVik.Regs.Set(Reg, "Qc41Mountain", o.Mountain, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41EdgeLines", o.EdgeLines, Q);
-            lorlaVik.Regs.Set(Reg, "Qc41WorkLimit", o.WorkSpeedLimit, Q);
+            lorlaVik.Regs.Set(Reg, "Qc41Road", o.Road ?? "ordinary", BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41Mountain", o.Mountain, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41EdgeLines", o.EdgeLines, BoolFormat);
+            lorlaVik.Regs.Set(Reg, "Qc41WorkLimit", o.WorkSpeedLimit, BoolFormat);
         }
 
         /// <summary>Cỡ cơ sở của biển khi vẽ (m).</summary>
@@ -140,16 +140,16 @@ namespace JALDALIX
         {
             // Floored at 0.1 m, so a zero or negative stored value still gives a visible sign
             // size.
-            get => System.Math.Max(0.1, lorlaVik.Regs.Get<double>(Reg, "Qc41Symbol", 3.0, Q));
-            set => lorlaVik.Regs.Set(Reg, "Qc41Symbol", value, Q);
+            get => System.Math.Max(0.1, lorlaVik.Regs.Get<double>(Reg, "Qc41Symbol", 3.0, BoolFormat));
+            set => lorlaVik.Regs.Set(Reg, "Qc41Symbol", value, BoolFormat);
         }
 
         /// <summary>Bề rộng áp hệ số làn khi vẽ biển công trường.</summary>
         public static double WorkWidth
         {
             // Floored at 0.1 m, like Symbol.
-            get => System.Math.Max(0.1, lorlaVik.Regs.Get<double>(Reg, "Qc41WorkWidth", 3.5, Q));
-            set => lorlaVik.Regs.Set(Reg, "Qc41WorkWidth", value, Q);
+            get => System.Math.Max(0.1, lorlaVik.Regs.Get<double>(Reg, "Qc41WorkWidth", 3.5, BoolFormat));
+            set => lorlaVik.Regs.Set(Reg, "Qc41WorkWidth", value, BoolFormat);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace JALDALIX
             // the returned ids belong to another drawing.
             var ssp = Application.DocumentManager.MdiActiveDocument.Editor.SelectAll(
                 new SelectionFilter(new[] { new TypedValue((int)DxfCode.XDataStart),
-                                            new TypedValue(1001, "MIVELIA.JALDALIX") }));
+                                            new TypedValue((int)DxfCode.ExtendedDataRegAppName, "MIVELIA.JALDALIX") }));
             // When nothing carries the app name, the result is an empty list, not an error.
             if (ssp.Status != PromptStatus.OK) return res;
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())

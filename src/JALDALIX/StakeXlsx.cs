@@ -20,7 +20,7 @@ namespace JALDALIX
             // At least two decimals are used. ProperDecimals 4 gives "0.0000", and 0 or 1 gives
             // "0.00".
             var dec = "0." + new string('0', Math.Max(2, o.ProperDecimals));
-            var n3 = Num("0.000"); var n4 = Num(dec); var nRad = Num("0.0000");
+            var n3 = Num("0.000"); var nStation = Num(dec); var nDeg = Num("0.0000");
             // Row 0 is the header, so data row r is written at r + 1.
             var m = new TableModel(rows.Count + 1, StakeTable.Header.Length) { SheetName = "Coc" };
             for (int c = 0; c < StakeTable.Header.Length; c++) m.SetCell(0, c, StakeTable.Header[c], Head);
@@ -32,9 +32,9 @@ namespace JALDALIX
                 m.SetCell(row, 1, k.Name, Txt);
                 m.SetCell(row, 2, StakeTable.KindName(k.Kind), Txt);
                 m.SetCell(row, 3, k.Label, Txt);
-                m.SetCell(row, 4, k.Station, n4);
-                m.SetCell(row, 5, k.Gap, n4);
-                m.SetCell(row, 6, k.Cumulative, n4);
+                m.SetCell(row, 4, k.Station, nStation);
+                m.SetCell(row, 5, k.Gap, nStation);
+                m.SetCell(row, 6, k.Cumulative, nStation);
                 m.SetCell(row, 7, k.X, n3);
                 m.SetCell(row, 8, k.Y, n3);
                 // A zero radius, which means no curve, leaves the cell empty rather than showing
@@ -42,7 +42,7 @@ namespace JALDALIX
                 m.SetCell(row, 9, k.Radius > 0 ? k.Radius : (object)null, n3);                       // R (m)
                 // The deflection is stored in radians and shown in degrees. For example, 0.5 rad
                 // gives 28.6479. A zero deflection leaves the cell blank.
-                m.SetCell(row, 10, Math.Abs(k.Deflection) > 0 ? k.Deflection * 180.0 / Math.PI : (object)null, nRad); // Δ (°)
+                m.SetCell(row, 10, Math.Abs(k.Deflection) > 0 ? k.Deflection * 180.0 / Math.PI : (object)null, nDeg); // Δ (°)
             }
             // There must be one width per header column, or Size indexes past the array.
             Size(m, new[] { 6, 10, 11, 14, 13, 11, 13, 14, 14, 10, 12 });  // STT, Tên, Loại, Nhãn, Lý trình,

@@ -19,7 +19,7 @@ namespace JALDALIX
         /// Counters add up across Run calls and are never reset here.
         /// </summary>
         public int Curves, Pieces, Texts, Blocks, Hatches, Skipped, Outside, Jumps;
-        private readonly UnfoldCore u;
+        private readonly UnfoldCore core;
         private readonly double arcStep;
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace JALDALIX
         /// </summary>
         public UnfoldCad(UnfoldCore core, double arcStepRad = 0.02)
         {
-            u = core;
+            this.core = core;
             arcStep = arcStepRad;
         }
 
@@ -56,14 +56,12 @@ namespace JALDALIX
             if (e is Hatch h) { HatchOne(tr, btr, h); return; }
             if (e is Curve c) { CurveOne(tr, btr, c); return; }
             Point3d anchor;
-            double angle;
             if (e is DBText txt)
             {   // căn trái gốc thì neo = Position, còn lại = AlignmentPoint
                 // For baseline-left text, AlignmentPoint does not carry the anchor, so Position is
                 // used.
                 anchor = txt.Justify == AttachmentPoint.BaseLeft ? txt.Position : txt.AlignmentPoint;
-                angle = txt.Rotation;
-                if (Rigid(tr, btr, e, anchor, angle)) Texts++;
+                if (Rigid(tr, btr, e, anchor, txt.Rotation)) Texts++;
             }
             else if (e is MText mt) { if (Rigid(tr, btr, e, mt.Location, mt.Rotation)) Texts++; }
             else if (e is BlockReference br) { if (Rigid(tr, btr, e, br.Position, br.Rotation)) Blocks++; }
@@ -76,11 +74,11 @@ namespace JALDALIX
         {
             // An anchor the surface cannot place is counted as Outside, and nothing is drawn for
             // it.
-            if (!u.Place(CadPath.XY(anchor), angle, out V2 tgt, out double aa, out SO _)) { Outside++; return false; }
+            if (!core.Place(CadPath.XY(anchor), angle, out V2 tgt, out double rotation, out SO _)) { Outside++; return false; }
             // The rightmost factor applies first. It rotates about the anchor by the surface angle
             // minus the current angle, then moves the anchor to the target, keeping Z and scale.
             Matrix3d M = Matrix3d.Displacement(new Point3d(tgt.X, tgt.Y, anchor.Z) - anchor)
-                       * Matrix3d.Rotation(aa - angle, Vector3d.ZAxis, anchor);
+                       * Matrix3d.Rotation(rotation - angle, Vector3d.ZAxis, anchor);
             if (e is BlockReference br)
             {   // dời điểm chèn + góc, chép cả thuộc tính
                 // Attributes are not carried over by constructing a new reference, so each one is
@@ -117,13 +115,13 @@ namespace JALDALIX
             if (path == null || path.IsEmpty) { Skipped++; return; }
             List<V2> pts = path.Sample(arcStep);
             // A curve counts as closed if flagged, or if its first and last samples coincide. The
-            // repeated end point is dropped so u.Curve sees each vertex once.
+            // repeated end point is dropped so core.Curve sees each vertex once.
             bool closed = c.Closed || pts[0].DistTo(pts[pts.Count - 1]) < 1e-9;
             if (closed && pts.Count > 1 && pts[0].DistTo(pts[pts.Count - 1]) < 1e-9)
                 pts.RemoveAt(pts.Count - 1);
 
             // The result may be several pieces; none means the whole curve fell outside.
-            List<List<V2>> fit = u.Curve(pts, closed);
+            List<List<V2>> fit = core.Curve(pts, closed);
             if (fit.Count == 0) { Outside++; return; }
             Curves++;
             // Only a polyline's constant width carries over. SafeWidth returns 0 when reading it
@@ -146,17 +144,17 @@ namespace JALDALIX
 
         private void HatchOne(Transaction tr, BlockTableRecord btr, Hatch h)
         {
-            var both = new List<List<V2>>();
+            var regions = new List<List<V2>>();
             for (int li = 0; li < h.NumberOfLoops; li++)
             {
                 List<V2> loop = LoopPoints(h.GetLoopAt(li));
                 if (loop == null || loop.Count < 3) continue;
-                List<V2> region = u.Region(loop, out int j);
+                List<V2> region = core.Region(loop, out int j);
                 // Jumps adds up across all loops and hatches.
                 Jumps += j;
-                if (region != null) both.Add(region);
+                if (region != null) regions.Add(region);
             }
-            if (both.Count == 0) { Outside++; return; }
+            if (regions.Count == 0) { Outside++; return; }
             var nh = new Hatch();               // SetHatchPattern yêu cầu gọi theo thứ tự —
             nh.SetPropertiesFrom(h);            // thuộc tính trước, đưa vào DB, pattern SAU, rồi mới vòng lặp
             btr.AppendEntity(nh);
@@ -167,7 +165,7 @@ namespace JALDALIX
                                                                                ? "SOLID" : h.PatternName);
             if (!h.IsSolidFill && !h.IsGradient) { try { nh.PatternScale = h.PatternScale; nh.PatternAngle = h.PatternAngle; nh.SetHatchPattern(nh.PatternType, nh.PatternName); } catch { } } // mẫu tỉ lệ theo ĐƠN VỊ bản vẽ — KHÔNG nhân hệ số unfold
             nh.HatchStyle = HatchStyle.Normal;
-            foreach (List<V2> r in both)
+            foreach (List<V2> r in regions)
             {   // mỗi mảnh là một vòng khép kín
                 var verts = new Point2dCollection();
                 var bulges = new DoubleCollection();
@@ -249,15 +247,15 @@ namespace JALDALIX
         public void DrawFrame(Database db, JaldalixOptions o)
         {
             db.AddLayer("MIVELIA.JALDALIX.DUOI", true, 8);
-            var lines = u.FrameLines();
+            var lines = core.FrameLines();
             var labels = new List<UnfoldLabel>();
             StationLayoutOptions opt = StakeTable.LayoutOptions(o);
-            // The frame ticks cover u.S1 to u.S2 with Detail forced to 0, whatever the stake
+            // The frame ticks cover core.S1 to core.S2 with Detail forced to 0, whatever the stake
             // options say.
             opt.Detail = 0;
             // The tick half is at least 0.5 here, so the frame gets ticks even when TickHalf is 0.
             // Ticks appends to lines and labels, so it must run before drawing.
-            u.Ticks(StationLayout.Generate(u.Al, opt, u.S1, u.S2), o, Math.Max(0.5, o.TickHalf),
+            core.Ticks(StationLayout.Generate(core.Al, opt, core.S1, core.S2), o, Math.Max(0.5, o.TickHalf),
                     o.TextHeight, lines, labels);
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {

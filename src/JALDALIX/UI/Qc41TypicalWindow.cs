@@ -220,12 +220,12 @@ namespace JALDALIX.UI
             Loc.SetEn(cone, "Traffic cone");
             Loc.SetEn(table, "Quantity table");
             foreach (var c in new[] { urban, deli, cone, table }) { c.Margin = new Wpf.Thickness(0, 6, 0, 0); opt.Children.Add(c); }
-            var perRow_ = new Ctl.StackPanel { Orientation = Ctl.Orientation.Horizontal, Margin = new Wpf.Thickness(0, 8, 0, 0) };
+            var perRowPanel = new Ctl.StackPanel { Orientation = Ctl.Orientation.Horizontal, Margin = new Wpf.Thickness(0, 8, 0, 0) };
             var pl = Label("Số ô mỗi hàng", "Cells per row"); pl.Margin = new Wpf.Thickness(0, 0, 8, 0); pl.VerticalAlignment = Wpf.VerticalAlignment.Center;
-            perRow_.Children.Add(pl);
+            perRowPanel.Children.Add(pl);
             perRow.Text = req.PerRow.ToString(CultureInfo.InvariantCulture);
-            perRow_.Children.Add(perRow);
-            opt.Children.Add(perRow_);
+            perRowPanel.Children.Add(perRow);
+            opt.Children.Add(perRowPanel);
             info.SetResourceReference(Ctl.TextBlock.ForegroundProperty, "Sh.TextSecondary");
             opt.Children.Add(info);
             Ctl.DockPanel.SetDock(opt, Ctl.Dock.Bottom);

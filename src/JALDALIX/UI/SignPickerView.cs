@@ -233,7 +233,7 @@ namespace JALDALIX.UI
         /// </summary>
         internal static string LookText(SignLook l)
         {
-            string V(string c) {
+            string ColorName(string c) {
                 switch ((c ?? "").ToLowerInvariant())
                 {
                     case "red": return "đỏ"; case "yellow": return "vàng"; case "blue": return "xanh lam";
@@ -244,8 +244,8 @@ namespace JALDALIX.UI
                        : (l.Bar ?? "").ToLowerInvariant() == "x-red" ? ", hai gạch chéo đỏ"
                        : (l.Bar ?? "").ToLowerInvariant() == "black" ? ", sọc chéo đen"
                        : (l.Bar ?? "").ToLowerInvariant() == "h-white" ? ", vạch ngang trắng" : "";
-            return "nền " + V(l.Fill) + ", viền " + V(l.Border) + ", hình " + V(l.Symbol)
-                 + (string.IsNullOrEmpty(l.Inner) ? "" : ", ô " + V(l.Inner)) + bar;
+            return "nền " + ColorName(l.Fill) + ", viền " + ColorName(l.Border) + ", hình " + ColorName(l.Symbol)
+                 + (string.IsNullOrEmpty(l.Inner) ? "" : ", ô " + ColorName(l.Inner)) + bar;
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace JALDALIX.Core.Qc41
             for (int dir = 1; dir >= -1; dir -= 2)
             {
                 var signs = objs.Where(x => x.Kind == Qc41Kind.Sign && x.Dir == dir)
-                    .OrderBy(x => (double)(dir * x.Station)).ToList();
+                    .OrderBy(x => dir * x.Station).ToList();
                 // Without SignPlacement, minSpacing is 0 and the spacing test is skipped.
                 if (minSpacing > 0)
                     for (int i = 1; i < signs.Count; i++)
@@ -51,8 +51,8 @@ namespace JALDALIX.Core.Qc41
             }
             // Unknown codes are reported once per object, so repeated placements repeat the
             // message.
-            foreach (var g in objs.Where(x => x.Kind == Qc41Kind.Sign))
-                if (c.Sign(g.Code) == null) issues.Add("Mã biển " + g.Code + " không có trong catalog.");
+            foreach (var o in objs.Where(x => x.Kind == Qc41Kind.Sign))
+                if (c.Sign(o.Code) == null) issues.Add("Mã biển " + o.Code + " không có trong catalog.");
             // This runs only when both bounds are given. Linear objects are tested by both ends,
             // and only the first offender is reported.
             if (alFrom.HasValue && alTo.HasValue)

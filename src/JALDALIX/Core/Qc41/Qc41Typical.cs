@@ -7,14 +7,14 @@ using MIVELIA.Road;
 
 namespace JALDALIX.Core.Qc41
 {
-    // Qc41Typical.cs — hình vẽ mẫu biển (art/) & bản vẽ tổng hợp (asm/anh.py).
+    // Hình vẽ mẫu biển & bản vẽ tổng hợp.
     public static class Qc41Typical
     {
         public const double SteelDensity = 7850; // kg/m3
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
 
-        // Diễn giải biển thành hình học & tô màu. Ưu tiên: form.json (fill/border/symbol)
-        // → classes_rule (catalog.style[group]) → mặc định.
+        // Diễn giải biển thành hình học & tô màu. Ưu tiên: định nghĩa biển (fill/border/symbol)
+        // → kiểu theo nhóm (catalog.style[group]) → mặc định.
         public static SignLook Look(Qc41Catalog cat, SignDef def)
         {
             SignStyle st = cat?.Style(def?.Group);
@@ -35,7 +35,7 @@ namespace JALDALIX.Core.Qc41
                 DefaultLook(def?.Group, l);
             }
 
-            // form.json ghi đè (Rect 09-3 Phụ lục D: trắng/đen)
+            // định nghĩa biển ghi đè (Rect 09-3 Phụ lục D: trắng/đen)
             if (def != null)
             {
                 // Values in the sign definition override both the catalog style and the group
@@ -48,15 +48,15 @@ namespace JALDALIX.Core.Qc41
                 if (def.Aspect > 0) l.Aspect = def.Aspect;
             }
 
-            // Hình vẽ mẫu: art/<code>.json soạn theo Phụ lục D QCVN 41:2024 – thay toàn bộ
-            // biểu tượng/mũi tên một màu (Png chỉ vẽ viền + nền cho biển phức tạp).
+            // Hình vẽ mẫu: signart.json soạn theo Phụ lục D QCVN 41:2024 – thay toàn bộ
+            // biểu tượng/mũi tên một màu.
             if (l.Shape == "rect") l.Shape = "rectangle";
             l.Art = SignArtSet.Current?.Get(def?.Code);
             // Art aspect is used only for full-art rectangles whose definition sets no aspect of
             // its own.
             if (l.Art != null && l.Art.Full && l.Shape == "rectangle" && !(def?.Aspect > 0))
             {
-                // Tỉ lệ khung lấy từ art (form.json có ghi trước đó) — vd. S.7a/b/c đều 480×240 (Rect 09-8b).
+                // Tỉ lệ khung lấy từ art — vd. S.7a/b/c đều 480×240 (Rect 09-8b).
                 if (l.Art.Aspect > 0) l.Aspect = l.Art.Aspect;
             }
             // Partial art supplies a bar only when none was set by style or definition.
@@ -121,11 +121,11 @@ namespace JALDALIX.Core.Qc41
             }
         }
 
-        // Inset đa giác (euclid.js Shape.Inset): giao đường hai cạnh dịch vào trong d.
+        // Inset đa giác: giao đường hai cạnh dịch vào trong d.
         public static List<V2> Inset(IList<V2> poly, double d)
         {
             int n = poly.Count;
-            var out_ = new List<V2>(n);
+            var res = new List<V2>(n);
             for (int i = 0; i < n; i++)
             {
                 // Each edge is shifted by d along its Perp, so the inward side depends on vertex
@@ -137,11 +137,11 @@ namespace JALDALIX.Core.Qc41
                 // Parallel neighbouring edges have no intersection, so the vertex is shifted
                 // straight along the previous edge's normal.
                 if (Geo.LineLine(p0, d0, p1, d1, out double a, out _))
-                    out_.Add(p0 + d0 * a);
+                    res.Add(p0 + d0 * a);
                 else
-                    out_.Add(cur + d0.Perp * d);
+                    res.Add(cur + d0.Perp * d);
             }
-            return out_;
+            return res;
         }
 
         public static V2 TextCenter(SignLook l, double size)
@@ -186,8 +186,8 @@ namespace JALDALIX.Core.Qc41
                 r = InRadius(inner);
             }
 
-            // Biển có art → biểu tượng lấy từ art (đã quy diện tích sign_path_rules),
-            // không vẽ ký hiệu tổng quát. Không có art → ký hiệu một màu như cũ.
+            // Biển có art → biểu tượng lấy từ art,
+            // không vẽ ký hiệu tổng quát. Không có art → ký hiệu một màu.
             bool artSym = l.Art != null && l.Art.Prims != null && l.Art.Prims.Count > 0;
             // Partial art is laid over the border and fill, scaled to the panel width only; it
             // also suppresses the inner ring and the text label.
@@ -376,7 +376,7 @@ namespace JALDALIX.Core.Qc41
             };
         }
 
-        // Chi tiết HẠ–LẮP (assembly_rules E.5): tấm biển + cột + band đỏ-trắng + móng BTXM + đệm đá dăm.
+        // Chi tiết HẠ–LẮP: tấm biển + cột + band đỏ-trắng + móng BTXM + đệm đá dăm.
         // Hai móng dời ±spacing/2.
         public static List<TPrim> Assembly(Qc41Catalog cat, SignDef def, double size, PostDef p, bool urban,
             double th, out double[] box, out TypicalQty qty)
@@ -423,7 +423,7 @@ namespace JALDALIX.Core.Qc41
                     }
                 }
             }
-            // liên kết tấm – cột (kẹp U demo, assembly_rules F.1.5 – chưa duyệt)
+            // liên kết tấm – cột (kẹp U, chưa duyệt)
             foreach (double f in new[] { 0.25, 0.75 })
             {
                 // The clamp width always spans both posts plus one diameter; otherwise it takes 35
@@ -562,7 +562,7 @@ namespace JALDALIX.Core.Qc41
         }
 
         // ------------------------------------------------------------------
-        // Bản vẽ tổng hợp khối lượng (đúng tinh thần asm/anh.py)
+        // Bản vẽ tổng hợp khối lượng
         // ------------------------------------------------------------------
         public static List<TypicalItem> FromObjects(IEnumerable<Qc41Object> objs)
             => (from o in objs
@@ -605,7 +605,7 @@ namespace JALDALIX.Core.Qc41
                 sh.Rows.Add(q);
                 blocks.Add(Tuple.Create($"BIỂN {def.Code} – {def.Name} ({q.Panel})", prims, box));
             }
-            // coc tieu + chop non (bang is_typical.json "extras") – ban ve D.1.2.4 QC41
+            // coc tieu + chop non (cat.Typical) – ban ve D.1.2.4 QC41
             var rule = cat.Typical ?? new TypicalRule();
             if (req.Delineator && rule.Delineator != null && rule.Delineator.Height > 0)
             {
@@ -690,7 +690,7 @@ namespace JALDALIX.Core.Qc41
             // Column units are 10·th per relative unit. The table is never narrower than 11.1
             // units (7.77 m at th = 0.07) and stretches to the sheet width when that is wider.
             double scale = Math.Max(1.0, width / (rel.Sum() * th * 10)) * th * 10;
-            double[] w = rel.Select(r => r * scale / 1.0).ToArray();
+            double[] w = rel.Select(r => r * scale).ToArray();
             double rowH = th * 2;
 
             var rows = new List<string[]>();

@@ -50,7 +50,7 @@ namespace JALDALIX.Core.Qc41
             int dir = z.Side < 0 ? 1 : -1; // +1: đi tăng chainage
             int near = z.Side < 0 ? -1 : 1; // phía tim tuyến (offset lấn)
 
-            // Bề rộng thực tế bị lấn tối đa, không vượt HALF_WIDTH.
+            // Bề rộng thực tế bị lấn tối đa, không vượt o.HalfWidth.
             double width = Math.Max(0, Math.Min(z.Width, o.HalfWidth));
             r.Taper = w.TaperFormula ? TaperLength(o.Speed, width) : Qc41Catalog.BySpeed(w.Taper, o.Speed, 60);
             r.Buffer = Qc41Catalog.BySpeed(w.Buffer, o.Speed, 0);

@@ -179,9 +179,7 @@ namespace JALDALIX.UI
     {
         public static FrameworkElement Create(Qc41Catalog cat, SignDef s, double size)
         {
-            var look = Qc41Typical.Look(cat, s);
-            string code = s?.Code ?? "?";
-            return Build(look, code, size);
+            return Build(Qc41Typical.Look(cat, s), s?.Code ?? "?", size);
         }
 
         public static FrameworkElement Create(SignDef s, double size)
@@ -205,11 +203,11 @@ namespace JALDALIX.UI
             string c = code ?? "";
             int dot = c.IndexOf('.');
             if (dot >= 0) c = c.Substring(dot + 1);                 // "P.245" → "245"
-            // The extent is measured at scale 1. s0 rescales the longest side to 1: an extent of
-            // 1.2 × 0.8 gives s0 ≈ 0.833.
+            // The extent is measured at scale 1. scale rescales the longest side to 1: an extent of
+            // 1.2 × 0.8 gives scale ≈ 0.833.
             var ext = Qc41Typical.PanelExtent(look, 1);
-            double s0 = 1.0 / Math.Max(ext.X, ext.Y);
-            var prims = Qc41Typical.Panel(look, s0, new V2(0, 0), c, "panel");   // cao = 1 → cạnh dài nhất đúng size
+            double scale = 1.0 / Math.Max(ext.X, ext.Y);
+            var prims = Qc41Typical.Panel(look, scale, new V2(0, 0), c, "panel");   // cao = 1 → cạnh dài nhất đúng size
             return new PanelGlyph(prims) { Width = size, Height = size, SnapsToDevicePixels = true, ToolTip = code };
         }
 
@@ -280,25 +278,25 @@ namespace JALDALIX.UI
                             // text is not centred, or the colour starts with "#". Otherwise bold
                             // Segoe UI is used, never below 6 px, so only the Arial branch can
                             // fall under the 1.5 px cut-off.
-                            bool serif = p.Wf != 1.0 || !p.Center || (p.Color != null && p.Color.StartsWith("#"));
-                            double size = serif ? p.H * k * 1.35 : Math.Max(6.0, p.H * k * 1.25);
+                            bool useArial = p.Wf != 1.0 || !p.Center || (p.Color != null && p.Color.StartsWith("#"));
+                            double size = useArial ? p.H * k * 1.35 : Math.Max(6.0, p.H * k * 1.25);
                             if (size < 1.5) break;
                             var ft = new FormattedText(p.Text ?? "", CultureInfo.CurrentUICulture,
                                 FlowDirection.LeftToRight,
-                                new Typeface(new FontFamily(serif ? "Arial" : "Segoe UI"),
-                                             FontStyles.Normal, serif ? FontWeights.Normal : FontWeights.Bold,
+                                new Typeface(new FontFamily(useArial ? "Arial" : "Segoe UI"),
+                                             FontStyles.Normal, useArial ? FontWeights.Normal : FontWeights.Bold,
                                              FontStretches.Normal),
                                 size, fill, ppd);
                             var at = toScreen(p.C);
                             // Stretches horizontally around the anchor point only for a positive
                             // width factor that differs from 1. A zero or negative factor draws
                             // the text unscaled.
-                            bool nat = Math.Abs(p.Wf - 1) > 1e-6 && p.Wf > 0;
-                            if (nat) dc.PushTransform(new ScaleTransform(p.Wf, 1, at.X, at.Y));
+                            bool stretched = Math.Abs(p.Wf - 1) > 1e-6 && p.Wf > 0;
+                            if (stretched) dc.PushTransform(new ScaleTransform(p.Wf, 1, at.X, at.Y));
                             // Centred text is centred on its box. Otherwise the anchor is the left
                             // end of the baseline.
                             dc.DrawText(ft, p.Center ? new Point(at.X - ft.Width / 2, at.Y - ft.Height / 2) : new Point(at.X, at.Y - ft.Baseline));
-                            if (nat) dc.Pop();
+                            if (stretched) dc.Pop();
                             break;
                     }
                 }

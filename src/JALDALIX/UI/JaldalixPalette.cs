@@ -221,7 +221,7 @@ namespace JALDALIX.UI
             {
                 // Read through reflection because the property and its type vary by host. If it is
                 // missing or read-only, nothing changes.
-                PropertyInfo p = ((object)Ps).GetType().GetProperty("DeviceIndependentSize");
+                PropertyInfo p = Ps.GetType().GetProperty("DeviceIndependentSize");
                 if (p == null || !p.CanWrite) return;
                 object size = p.GetValue(Ps, null);
                 Type t = size.GetType();
@@ -235,7 +235,7 @@ namespace JALDALIX.UI
                 // System.Drawing.Size takes ints, so the sizes are truncated. Any other type must
                 // have a (double, double) constructor, or the catch ends the fix.
                 object arg = t == typeof(System.Drawing.Size)
-                    ? (object)new System.Drawing.Size((int)w, (int)h)
+                    ? new System.Drawing.Size((int)w, (int)h)
                     : Activator.CreateInstance(t, w, h);
                 p.SetValue(Ps, arg, null);
             }

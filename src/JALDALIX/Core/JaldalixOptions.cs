@@ -113,13 +113,12 @@ namespace JALDALIX.Core
                     double x0 = double.MaxValue, y0 = double.MaxValue, x1 = double.MinValue, y1 = double.MinValue;
                     foreach (MIVELIA.Road.Seg s in ep.Segs)
                     {
-                        double a0, a1, b0, b1;
-                        // The outputs are used as minX, minY, maxX, maxY.
-                        Path2.SegBox(s, out a0, out a1, out b0, out b1);
-                        if (a0 < x0) x0 = a0;
-                        if (a1 < y0) y0 = a1;
-                        if (b0 > x1) x1 = b0;
-                        if (b1 > y1) y1 = b1;
+                        double minX, minY, maxX, maxY;
+                        Path2.SegBox(s, out minX, out minY, out maxX, out maxY);
+                        if (minX < x0) x0 = minX;
+                        if (minY < y0) y0 = minY;
+                        if (maxX > x1) x1 = maxX;
+                        if (maxY > y1) y1 = maxY;
                     }
                     boxes.Add(new double[] { x0, y0, x1, y1 });
                 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using MIVELIA.Road;
-using JALDALIX.Core;
 using JALDALIX.Core.Qc41;
 
 namespace JALDALIX
